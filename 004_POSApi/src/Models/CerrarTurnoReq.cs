@@ -1,0 +1,6 @@
+namespace POS.Api.Models;
+
+/// <summary>
+/// Cash amount reported when the shift is closed; it is the only input.
+/// </summary>
+public record CerrarTurnoReq(decimal TotalEfectivo);
