@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
+#if WINDOWS
 using System.Drawing;
 using System.Windows.Forms;
+#endif
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Extensions.FileProviders;
@@ -22,12 +24,15 @@ internal static class Program
     {
         // El host no arranca en este modo, asi que no hay WinForms inicializado:
         // lo dejamos listo aqui antes de pedir la clave de root (caja visual).
+#if WINDOWS
         ApplicationConfiguration.Initialize();
+#endif
         try
         {
             var cfg = new ConfigurationBuilder()
                 .SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false)
+                .AddEnvironmentVariables()
                 .Build();
             var cs = cfg.GetConnectionString("Maria")
                      ?? throw new Exception("Falta ConnectionStrings:Maria en appsettings.json");
@@ -76,16 +81,24 @@ internal static class Program
                 q.Parameters.AddWithValue("@db", db);
                 tablas = Convert.ToInt32(q.ExecuteScalar()); }
 
+#if WINDOWS
             MessageBox.Show($"Base '{db}' lista. Tablas: {tablas}.\n\nUsuario del POS:  admin / admin123",
                 "POS - Configuracion de base", MessageBoxButtons.OK, MessageBoxIcon.Information);
+#else
+            Aviso($"Base '{db}' lista. Tablas: {tablas}.\n\nUsuario del POS:  admin / admin123");
+#endif
         }
         catch (Exception ex)
         {
             try { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "pos-setup-error.log"), ex.ToString()); } catch { }
             var extra = ex.Message.Contains("connect", StringComparison.OrdinalIgnoreCase)
                 ? "\n\nNo pude conectar a MariaDB. Verifica que MariaDB este INSTALADO y el servicio corriendo." : "";
+#if WINDOWS
             MessageBox.Show("No se pudo configurar la base:\n\n" + ex.Message + extra + "\n\nDetalle en pos-setup-error.log",
                 "POS - Configuracion de base", MessageBoxButtons.OK, MessageBoxIcon.Error);
+#else
+            Aviso("No se pudo configurar la base:\n\n" + ex.Message + extra + "\n\nDetalle en pos-setup-error.log");
+#endif
         }
     }
 
@@ -102,7 +115,7 @@ internal static class Program
         try
         {
             var cfg = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
-                .AddJsonFile("appsettings.json", optional: false).Build();
+                .AddJsonFile("appsettings.json", optional: false).AddEnvironmentVariables().Build();
             var cs = cfg.GetConnectionString("Maria") ?? throw new Exception("Falta ConnectionStrings:Maria en appsettings.json");
             var ok = AplicarUpgrade(cs);
             Log($"Migracion aplicada. Sentencias: {ok}.");
@@ -175,6 +188,20 @@ internal static class Program
         }
     }
 
+#if !WINDOWS
+    // Sin WinForms: la clave se pide en la consola y los avisos van a la consola y al log.
+    private static string? PedirClave(string prompt)
+    {
+        Console.Write(prompt + ": ");
+        return Console.ReadLine();
+    }
+
+    private static void Aviso(string m)
+    {
+        Console.WriteLine(m);
+        Log(m);
+    }
+#else
     private static string? PedirClave(string prompt)
     {
         using var f = new Form { Text = "POS - Configuracion", Width = 400, Height = 175,
@@ -188,6 +215,7 @@ internal static class Program
         f.AcceptButton = ok; f.CancelButton = cancel;
         return f.ShowDialog() == DialogResult.OK ? txt.Text : null;
     }
+#endif
 
     private static string LogPath => Path.Combine(AppContext.BaseDirectory, "pos.log");
 
@@ -247,9 +275,12 @@ internal static class Program
 
             AbrirNavegador(url);
 
-            // WinForms: icono de bandeja con menu.
+#if WINDOWS
+            // WinForms: icono de bandeja con menu. Si el host se detiene (p. ej. el actualizador
+            // llama StopApplication), el bucle de la bandeja termina y el proceso sale.
             ApplicationConfiguration.Initialize();
             var tray = CrearTray(url);
+            _app.Lifetime.ApplicationStopping.Register(() => System.Windows.Forms.Application.Exit());
             try
             {
                 Log("Bandeja lista. Aplicación corriendo.");
@@ -261,6 +292,12 @@ internal static class Program
             {
                 tray?.Dispose();
             }
+#else
+            // Sin bandeja: corre hasta que se detenga (Ctrl+C, SIGTERM o StopApplication).
+            Log("Aplicación corriendo. Ctrl+C para detener.");
+            _app.WaitForShutdown();
+            Log("POS cerrado normalmente.");
+#endif
         }
         catch (Exception ex)
         {
@@ -272,6 +309,9 @@ internal static class Program
                        ex.Message.Contains("in use", StringComparison.OrdinalIgnoreCase)
                 ? "\n\nProbable causa: ya hay otra instancia de POS abierta (revisa la bandeja) o el puerto 5177 está ocupado."
                 : "";
+#if !WINDOWS
+            Aviso("No se pudo iniciar el POS:\n\n" + ex.Message + hint + "\n\nDetalle guardado en pos-error.log");
+#else
             try
             {
                 System.Windows.Forms.MessageBox.Show(
@@ -279,6 +319,7 @@ internal static class Program
                     "POS", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
             }
             catch { }
+#endif
         }
     }
 
@@ -588,6 +629,7 @@ internal static class Program
         return null;
     }
 
+#if WINDOWS
     private static NotifyIcon CrearTray(string url)
     {
         var menu = new ContextMenuStrip();
@@ -665,4 +707,5 @@ internal static class Program
         MessageBox.Show(txt, "POS - Direcciones para terminales",
             MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
+#endif
 }

@@ -19,7 +19,7 @@ public static class ActualizacionEndpoints
             {
                 // Failures are reported in the body with HTTP 200 and ok=false, so clients must
                 // read ok rather than the status code.
-                var (ok, msg) = await act.BuscarYAplicarAsync(instalador: true);
+                var (ok, msg) = await act.BuscarYAplicarAsync(forzar: true);
                 return Results.Ok(new { ok, mensaje = msg });
             }
             catch (Exception ex)

@@ -82,10 +82,9 @@ public static class ComprasEndpoints
                       VALUES (@ProductoId, @Cantidad, @CostoUnitario, @PrecioVenta, @Proveedor, @total, @UsuarioId)",
                     new { r.ProductoId, r.Cantidad, r.CostoUnitario, r.PrecioVenta, r.Proveedor, total, r.UsuarioId }, tx);
 
+                await tx.CommitAsync();
                 await Bitacora.RegistrarAsync(conn, r.UsuarioId ?? 0, "Registró compra",
                     $"producto {r.ProductoId} · cant {r.Cantidad}" + (r.Proveedor is null ? "" : " · " + r.Proveedor));
-
-                await tx.CommitAsync();
                 return Results.Ok(new { ok = true });
             }
             catch (Exception ex)

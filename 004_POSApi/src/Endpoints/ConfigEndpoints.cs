@@ -106,7 +106,7 @@ public static class ConfigEndpoints
             {
                 using var c = await db.OpenAsync();
                 var row = await c.QueryFirstOrDefaultAsync("SELECT imagen, tipo FROM negocio_logo WHERE id = 1");
-                if (row == null || row.imagen is not byte[] img || img.Length == 0)
+                if (row is null || row.imagen is not byte[] img || img.Length == 0)
                     return Results.NotFound();
                 // no-cache still lets the browser store the image but makes it ask the server
                 // before reuse, so a replaced logo shows at once.

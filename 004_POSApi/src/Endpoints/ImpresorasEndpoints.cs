@@ -55,7 +55,7 @@ public static class ImpresorasEndpoints
             using var c = await db.OpenAsync();
             var pr = await c.QueryFirstOrDefaultAsync("SELECT * FROM impresoras WHERE id=@id", new { id });
             if (pr is null) return Results.NotFound();
-            var (ok, msg) = await imp.ProbarAsync(pr);
+            var (ok, msg) = await imp.ProbarAsync((object)pr);
             // A failed print with no message from the service still returns 200 with ok false and
             // "Sin respuesta.".
             return Results.Ok(new { ok, mensaje = ok ? "Impresión de prueba enviada." : (msg ?? "Sin respuesta.") });

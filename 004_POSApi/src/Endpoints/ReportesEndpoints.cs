@@ -12,7 +12,7 @@ public static class ReportesEndpoints
         {
             using var c = await db.OpenAsync();
             var turno = await c.QueryFirstOrDefaultAsync(
-                @"SELECT id, usuario_id, caja, fondo_inicial, abierto_en, cerrado_en, estado FROM turnos WHERE id=@id",
+                @"SELECT id, usuario_id, caja, fondo_inicial, abierto_en, cerrado_en, estado, diferencia FROM turnos WHERE id=@id",
                 new { id });
             if (turno is null) return Results.NotFound();
 
@@ -163,9 +163,6 @@ public static class ReportesEndpoints
             catch { }
 
             decimal? diferencia = null;
-            // Reads a "diferencia" member off the shift row, but the SELECT above never lists that
-            // column, so the lookup can fail; the catch then leaves it null rather than failing
-            // the whole cash count.
             try { diferencia = (turno as dynamic)!.diferencia; } catch { }
 
             return Results.Ok(new

@@ -18,7 +18,7 @@ public static class RespaldoEndpoints
         var g = app.MapGroup("/api/respaldo");
 
         // ¿Ya está inicializada la clave de respaldo en este equipo?
-        g.MapGet("/estado", async (ClaveDatos cd) => Results.Ok(new { pendiente = await cd.EstaInicializadaAsync() }));
+        g.MapGet("/estado", async (ClaveDatos cd) => Results.Ok(new { pendiente = !await cd.EstaInicializadaAsync() }));
 
         // Alta de sistema: crea la clave maestra. Regresa la clave de recuperación (solo se muestra aquí).
         g.MapPost("/inicializar", async (ClaveDatos cd) =>

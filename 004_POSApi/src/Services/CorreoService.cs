@@ -50,7 +50,7 @@ public static class CorreoService
         };
         // Addresses may be separated by comma or semicolon; blanks and surrounding spaces are
         // dropped. An empty list makes SmtpClient throw when sending.
-        foreach (var d in cfg.Para.Split(',', ';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var d in cfg.Para.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             msg.To.Add(d);
         using var smtp = new SmtpClient(cfg.Host, cfg.Puerto)
         {
@@ -66,7 +66,7 @@ public static class CorreoService
     /// EHLO → AUTH LOGIN → MAIL → RCPT → DATA → QUIT.</summary>
     private static async Task EnviarSslImplicitoAsync(SmtpCfg cfg, string asunto, string html)
     {
-        var destinos = cfg.Para.Split(',', ';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        var destinos = cfg.Para.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (destinos.Length == 0)
             throw new InvalidOperationException("Sin destinatario de correo.");
         // With no user configured, the sender falls back to the whole Para field as written, which

@@ -40,7 +40,7 @@ public sealed class RelayMpBackground : BackgroundService
         var mp = scope.ServiceProvider.GetRequiredService<MercadoPagoPointClient>();
         using var c = await db.OpenAsync();
 
-        var cfg = await c.QueryFirstOrDefaultAsync<Cfg>("SELECT eventos_url AS EventosUrl, pull_cifrado AS PullCifrado, cursor AS Cursor, activo AS Activo FROM config_mp_relay WHERE id=1");
+        var cfg = await c.QueryFirstOrDefaultAsync<Cfg>("SELECT eventos_url AS EventosUrl, pull_cifrado AS PullCifrado, `cursor` AS Cursor, activo AS Activo FROM config_mp_relay WHERE id=1");
         if (cfg == null || cfg.Activo != 1 || string.IsNullOrWhiteSpace(cfg.EventosUrl)) return;
         string pull;
         // An unreadable pull secret skips the pass without moving the cursor.
@@ -103,7 +103,7 @@ public sealed class RelayMpBackground : BackgroundService
         }
         // The cursor only moves forward, never back to a smaller value from the relay.
         if (ultimo > cfg.Cursor)
-            await c.ExecuteAsync("UPDATE config_mp_relay SET cursor=@u WHERE id=1", new { u = ultimo });
+            await c.ExecuteAsync("UPDATE config_mp_relay SET `cursor`=@u WHERE id=1", new { u = ultimo });
     }
 
     private static string? Prop(JsonElement e, string nombre) =>
