@@ -213,9 +213,9 @@ static class Bascula
                         var m = _rx.Match(lin);
                         if (m.Success && double.TryParse(m.Groups["n"].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var kg))
                         {
-                            // The sign group is matched but never applied, so a reading like
-                            // "-1.2" is treated as 1.2; Max only guards the parsed magnitude,
-                            // keeping the weight never below zero.
+                            // The sign group is applied, then Max keeps a negative reading at
+                            // zero.
+                            if (m.Groups["s"].Value == "-") kg = -kg;
                             _peso = Math.Max(0, kg);
                             _estable = m.Groups["e"].Value.Equals("ST", StringComparison.OrdinalIgnoreCase);
                             await Broadcast();

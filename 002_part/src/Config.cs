@@ -61,11 +61,11 @@ sealed class Config
                     if (root.TryGetProperty("comImpresora", out e) && e.ValueKind == System.Text.Json.JsonValueKind.String) cfg.ComImpresora = e.GetString();
                     if (root.TryGetProperty("baudios", out e) && e.TryGetInt32(out v) && v > 0) cfg.Baudios = v;
                     // Entries that are not strings or are blank after trimming are dropped, and a
-                    // trailing slash is removed so they match how OrigenWebPermitido normalises
-                    // origins.
+                    // trailing slash is removed and they are lowercased so they match how
+                    // OrigenWebPermitido normalises origins.
                     if (root.TryGetProperty("origenesExtra", out e) && e.ValueKind == System.Text.Json.JsonValueKind.Array)
                         cfg.OrigenesExtra = e.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String)
-                                             .Select(x => (x.GetString() ?? "").Trim().TrimEnd('/')).Where(x => x.Length > 0).ToList();
+                                             .Select(x => (x.GetString() ?? "").Trim().TrimEnd('/').ToLowerInvariant()).Where(x => x.Length > 0).ToList();
                 }
             }
             catch (Exception ex) { avisos.Add("agente-marchante.json invalido; uso defaults. " + ex.Message); }

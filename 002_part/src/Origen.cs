@@ -46,4 +46,24 @@ static class Origen
         // Port 8888 on localhost is refused even though it matches the pattern.
         return porta != 8888; // evitar web server local dejado por desarrollo.
     }
+
+    // Acepta la petición si viene de este equipo o de la red local y, cuando trae Origin, si ese
+    // origen web está permitido.
+    public static bool Autorizado(System.Net.HttpListenerRequest req)
+    {
+        if (req.RemoteEndPoint is null || !Permitido(req.RemoteEndPoint.Address)) return false;
+        string? origin = req.Headers["Origin"];
+        return origin is null || OrigenWebPermitido(origin);
+    }
+
+    // Cabeceras CORS para un origen permitido: se devuelve ese origen (no "*").
+    public static void Cors(System.Net.HttpListenerRequest req, System.Net.HttpListenerResponse res)
+    {
+        string? origin = req.Headers["Origin"];
+        if (origin is null || !OrigenWebPermitido(origin)) return;
+        res.Headers["Access-Control-Allow-Origin"] = origin.Trim();
+        res.Headers["Vary"] = "Origin";
+        res.Headers["Access-Control-Allow-Methods"] = "GET, POST, OPTIONS";
+        res.Headers["Access-Control-Allow-Headers"] = "Content-Type";
+    }
 }

@@ -10,7 +10,7 @@ internal class Program
 {
     private static int Main(string[] args)
     {
-        byte[] ENTROPIA = Encoding.UTF8.GetBytes("<ENTROPIA_DPAPI>");
+        byte[] ENTROPIA = Encoding.UTF8.GetBytes("POS-M::appsettings::v1::2026"); // la misma con la que cifra CifrarConfig
 
         var dir = AppContext.BaseDirectory;
         var appSettings = Path.Combine(dir, "appsettings.json");

@@ -75,10 +75,11 @@ public static class ReportesEndpoints
                 // The LEFT JOIN keeps lines whose product is gone; their cost is null and adds
                 // nothing, so those lines count as pure profit.
                 ganancia = await c.ExecuteScalarAsync<decimal>(
-                    @"SELECT COALESCE(SUM(vd.importe),0) - COALESCE(SUM(p.costo*vd.cantidad),0)
+                    @"SELECT COALESCE(SUM(vd.importe),0) - COALESCE(SUM(p.costo*vd.cantidad*COALESCE(pr.factor,1)),0)
                       FROM venta_detalle vd
                       JOIN ventas v ON v.id = vd.venta_id
                       LEFT JOIN productos p ON p.id = vd.producto_id
+                      LEFT JOIN presentaciones pr ON pr.id = vd.presentacion_id
                       WHERE v.turno_id=@id AND v.estado<>'cancelada'", new { id });
             }
             catch { /* costo no registrado */ }
