@@ -327,7 +327,7 @@ public static class PagoMpEndpoints
         {
             using var c = await db.OpenAsync();
             var r = await c.QueryFirstOrDefaultAsync<RelayRow>(
-                "SELECT eventos_url AS EventosUrl, activo AS Activo, `cursor` AS Cursor FROM config_mp_relay WHERE id=1");
+                "SELECT eventos_url AS EventosUrl, activo AS Activo, `cursor` AS `Cursor` FROM config_mp_relay WHERE id=1");
             return Results.Ok(new { configurado = r != null, activo = r?.Activo == 1, eventosUrl = r?.EventosUrl,
                 cursor = r?.Cursor ?? 0 });
         });

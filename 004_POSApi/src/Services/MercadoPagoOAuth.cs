@@ -12,10 +12,15 @@ namespace POS.Api.Services;
 public sealed class MercadoPagoOAuth
 {
     private readonly HttpClient _http;
-    private const string TokenUrl = "https://api.mercadopago.com/oauth/token";
-    private const string AuthUrl = "https://auth.mercadopago.com.mx/authorization";
+    private readonly string TokenUrl;
+    private readonly string AuthUrl;
 
-    public MercadoPagoOAuth(HttpClient http) => _http = http;
+    public MercadoPagoOAuth(HttpClient http, IConfiguration cfg)
+    {
+        _http = http;
+        TokenUrl = (cfg.GetValue<string>("MercadoPago:ApiUrl") ?? "https://api.mercadopago.com") + "/oauth/token";
+        AuthUrl = cfg.GetValue<string>("MercadoPago:AuthUrl") ?? "https://auth.mercadopago.com.mx/authorization";
+    }
 
     // GET authorization?client_id=X&response_type=code&platform_id=mp&state=Y&redirect_uri=Z
     public string UrlAutorizacion(string clientId, string redirectUri, string state) =>

@@ -9,7 +9,7 @@ namespace POS.Api.Services;
 
 public sealed class MercadoPagoPointClient
 {
-    private const string Base = "https://api.mercadopago.com";
+    private readonly string Base;
     private readonly HttpClient _http;
     private readonly bool _sandbox;
     private readonly string _integratorId;
@@ -22,6 +22,7 @@ public sealed class MercadoPagoPointClient
     public MercadoPagoPointClient(HttpClient http, IConfiguration cfg)
     {
         _http = http;
+        Base = cfg.GetValue<string>("MercadoPago:ApiUrl") ?? "https://api.mercadopago.com";
         // Missing key reads as false.
         _sandbox = cfg.GetValue<bool>("MercadoPago:SandboxPruebas");
         _integratorId = cfg.GetValue<string>("MercadoPago:IntegratorId") ?? "";

@@ -40,7 +40,7 @@ public sealed class RelayMpBackground : BackgroundService
         var mp = scope.ServiceProvider.GetRequiredService<MercadoPagoPointClient>();
         using var c = await db.OpenAsync();
 
-        var cfg = await c.QueryFirstOrDefaultAsync<Cfg>("SELECT eventos_url AS EventosUrl, pull_cifrado AS PullCifrado, `cursor` AS Cursor, activo AS Activo FROM config_mp_relay WHERE id=1");
+        var cfg = await c.QueryFirstOrDefaultAsync<Cfg>("SELECT eventos_url AS EventosUrl, pull_cifrado AS PullCifrado, `cursor` AS `Cursor`, activo AS Activo FROM config_mp_relay WHERE id=1");
         if (cfg == null || cfg.Activo != 1 || string.IsNullOrWhiteSpace(cfg.EventosUrl)) return;
         string pull;
         // An unreadable pull secret skips the pass without moving the cursor.
