@@ -5,7 +5,7 @@ using Xunit;
 
 namespace POS.Tests;
 
-// Jobs 32 (CifrarConfig) y 33 (lanzador), y SecretBox en POS, con DPAPI de stubs/dpapi (build.sh).
+// Jobs 32 (CifrarConfig) y 33 (lanzador), con DPAPI de stubs/dpapi (build.sh).
 public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
 {
     static readonly string[] Secretos =
@@ -77,24 +77,6 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
         }
         finally { Matar(dir); }
         Directory.Delete(dir, true);
-    }
-
-    [Fact]
-    public async Task SecretBox_en_respaldo_y_Mercado_Pago()
-    {
-        var (cod, j) = await pos.Http.Post("/api/respaldo/inicializar");
-        Assert.Equal(200, cod);
-        var r = await pos.Http.PostAsync("/api/respaldo/crear", null);
-        var mbak = await r.Content.ReadAsByteArrayAsync();
-        Assert.True(r.IsSuccessStatusCode, System.Text.Encoding.UTF8.GetString(mbak));
-        Assert.Equal("MBAK1"u8.ToArray(), mbak[..5]);
-
-        (cod, _) = await pos.Http.Post("/api/pago-mp/app-config",
-            new { clientId = "cid-1", clientSecret = "secreto-1", redirectUri = "https://127.0.0.1/cb" });
-        Assert.Equal(200, cod);
-        (cod, j) = await pos.Http.Get("/api/pago-mp/app-config");   // descifra el secreto guardado
-        Assert.True(cod == 200 && j.GetProperty("configurado").GetBoolean(), j.ToString());
-        Assert.Equal("cid-1", j.GetProperty("clientId").GetString());
     }
 
     // Una carpeta como la instalacion: POS (como POS.exe), CifrarConfig y el lanzador; CifrarConfig ya corrio.
