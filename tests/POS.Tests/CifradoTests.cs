@@ -52,7 +52,7 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
             Assert.Equal(0, Lanzar(dir));
             Assert.True((await Salud(puerto)).GetProperty("dbOk").GetBoolean());
         }
-        finally { Matar(dir); }
+        finally { Entorno.Matar(dir); }
 
         File.Delete(Path.Combine(dir, "POS.exe"));
         Assert.Equal(1, Lanzar(dir));
@@ -75,7 +75,7 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
             Assert.Contains("AVISO: no se pudo descifrar appsettings; arranco POS sin inyectar. CryptUnprotectData fallo",
                 File.ReadAllText(Path.Combine(dir, "cifrado.log")));
         }
-        finally { Matar(dir); }
+        finally { Entorno.Matar(dir); }
         Directory.Delete(dir, true);
     }
 
@@ -107,17 +107,5 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
             try { return (await h.Get("/api/health")).json; }
             catch when (i < 150) { await Task.Delay(200); }
         }
-    }
-
-    // Mata todo POS que corra desde la carpeta de la prueba.
-    static void Matar(string dir)
-    {
-        foreach (var p in Process.GetProcesses())
-            try
-            {
-                if (new FileInfo($"/proc/{p.Id}/exe").LinkTarget?.StartsWith(dir + "/") == true)
-                { p.Kill(true); p.WaitForExit(10000); }
-            }
-            catch { }
     }
 }

@@ -47,6 +47,18 @@ public static class Entorno
         }
     }
 
+    /// <summary>Termina los programas que corren desde una carpeta de la prueba (los que arranco otro programa).</summary>
+    public static void Matar(string dir)
+    {
+        foreach (var p in Process.GetProcesses())
+            try
+            {
+                if (new FileInfo($"/proc/{p.Id}/exe").LinkTarget?.StartsWith(dir + "/") == true)
+                { p.Kill(true); p.WaitForExit(10000); }
+            }
+            catch { }
+    }
+
     /// <summary>Corre un programa hasta que termine; devuelve el codigo de salida y lo que escribio.</summary>
     public static (int codigo, string salida) Correr(string exe, string args, string? dir = null,
         IDictionary<string, string>? env = null, string? entrada = null, int segundos = 120)

@@ -71,14 +71,7 @@ public class PosServidor : IAsyncLifetime
     }
 
     /// <summary>Termina los POS que otro programa (Actualizador, lanzador) arranco desde esta carpeta.</summary>
-    public void MatarSueltos()
-    {
-        foreach (var p in Process.GetProcesses())
-        {
-            try { if (p.MainModule?.FileName?.StartsWith(Carpeta) == true) { p.Kill(true); p.WaitForExit(5000); } }
-            catch { }
-        }
-    }
+    public void MatarSueltos() => Entorno.Matar(Carpeta);
 
     /// <summary>Inicia sesion y devuelve un cliente con su X-POS-Token.</summary>
     public async Task<HttpClient> Sesion(string usuario, string clave)
