@@ -119,7 +119,7 @@ static class Bascula
         "{\"peso\":" + _peso.ToString(CultureInfo.InvariantCulture) + ",\"estable\":" + (_estable ? "true" : "false") +
         ",\"conectada\":" + (_conectada ? "true" : "false") + ",\"puerto\":\"" + _puerto + "\"}";
 
-    static async Task EnviarJson(HttpListenerContext ctx, string json, int code = 200)
+    internal static async Task EnviarJson(HttpListenerContext ctx, string json, int code = 200)
     {
         var buf = Encoding.UTF8.GetBytes(json);
         ctx.Response.StatusCode = code;
@@ -133,7 +133,7 @@ static class Bascula
     /// Escapes backslashes and quotes and flattens newlines so an error message fits inside a JSON
     /// string literal.
     /// </summary>
-    static string Esc(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ");
+    internal static string Esc(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ");
 
     static async Task Broadcast()
     {

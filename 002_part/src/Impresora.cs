@@ -41,12 +41,12 @@ static class Impresora
                         if (!string.IsNullOrEmpty(cfg.ComImpresora)) Serie(cfg.ComImpresora, cfg.Baudios, bytes);
                         else Spooler(cfg.Impresora, bytes);
                         log($"Impresora: ticket impreso ({bytes.Length} bytes).");
-                        await EnviarJson(ctx, "{\"ok\":true}");
+                        await Bascula.EnviarJson(ctx, "{\"ok\":true}");
                     }
                     catch (Exception ex)
                     {
                         log("Impresora: " + ex.Message);
-                        await EnviarJson(ctx, "{\"ok\":false,\"error\":\"" + Esc(ex.Message) + "\"}", 500);
+                        await Bascula.EnviarJson(ctx, "{\"ok\":false,\"error\":\"" + Bascula.Esc(ex.Message) + "\"}", 500);
                     }
                     continue;
                 }
@@ -56,18 +56,6 @@ static class Impresora
             catch (Exception ex) { log("Impresora HTTP: " + ex.Message); }
         }
     }
-
-    static async Task EnviarJson(HttpListenerContext ctx, string json, int code = 200)
-    {
-        var buf = Encoding.UTF8.GetBytes(json);
-        ctx.Response.StatusCode = code;
-        ctx.Response.ContentType = "application/json";
-        Origen.Cors(ctx.Request, ctx.Response);
-        await ctx.Response.OutputStream.WriteAsync(buf);
-        ctx.Response.Close();
-    }
-
-    static string Esc(string s) => s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", " ").Replace("\r", " ");
 
     static void Serie(string puerto, int baudios, byte[] bytes)
     {
