@@ -102,7 +102,8 @@ def main():
     def autenticar(server, session, envelope, mecanismo, datos):
         ok = (isinstance(datos, LoginPassword) and datos.login.decode() == o.usuario
               and datos.password.decode() == o.clave)
-        return AuthResult(success=ok, auth_data=datos if ok else None)
+        # handled=False: aiosmtpd contesta él mismo 535 a una clave mala.
+        return AuthResult(success=ok, handled=ok, auth_data=datos if ok else None)
 
     ctrls = []
     if o.starttls:

@@ -60,8 +60,9 @@ public class CorreoTests(PosConCorreo pos) : IClassFixture<PosConCorreo>
         Assert.Equal("Configura host y destinatario primero.", j.GetProperty("mensaje").GetString());
 
         await pos.Configurar(pos.PuertoSmtp, clave: "mala");
-        (c, _) = await pos.Http.Post("/api/config/smtp/probar");
-        Assert.Equal(400, c);   // el servidor rechaza la clave
+        (c, j) = await pos.Http.Post("/api/config/smtp/probar");
+        Assert.Equal(400, c);   // el servidor rechaza la clave (535) y luego el MAIL sin AUTH, sin esperar el timeout
+        Assert.Contains("5.7.0 Authentication required", j.GetProperty("mensaje").GetString());
 
         Assert.Equal(200, (await pos.Configurar(pos.PuertoSmtp)).Item1);
         (c, j) = await pos.Http.Get("/api/config/smtp");

@@ -26,11 +26,11 @@ public class FondaTests(PosServidor pos) : IClassFixture<PosServidor>
         var m = Assert.Single((await h.Get("/api/fonda/mesas")).json.EnumerateArray());
         Assert.Equal(("ocupada", comanda), (m.GetProperty("estado").GetString(), m.GetProperty("comandaId").GetInt64()));
 
-        // La misma clave dos veces (reenvio) deja un solo renglon.
+        // La misma clave enviada varias veces a la vez (reenvio) deja un solo renglon, que reciben todos.
         object Item(decimal cantidad, string clave) => new { productoId = sopa, descripcion = "Sopa", cantidad, precioUnit = 50m, comensal = 1, clave };
-        var l1 = (await h.Post($"/api/fonda/comandas/{comanda}/items", Item(2m, "k1"))).json;
-        var l2 = (await h.Post($"/api/fonda/comandas/{comanda}/items", Item(2m, "k1"))).json;
-        Assert.Equal(l1.GetProperty("id").GetInt64(), l2.GetProperty("id").GetInt64());
+        var envios = await Task.WhenAll(Enumerable.Range(0, 6).Select(_ => h.Post($"/api/fonda/comandas/{comanda}/items", Item(2m, "k1"))));
+        Assert.All(envios, e => Assert.Equal(200, e.codigo));
+        Assert.Single(envios.Select(e => e.json.GetProperty("id").GetInt64()).Distinct());
         Assert.Equal(50m, (await h.Post($"/api/fonda/comandas/{comanda}/items", Item(1m, "k2"))).json.GetProperty("importe").GetDecimal());
         var (_, leida) = await h.Get($"/api/fonda/comandas/{comanda}");
         Assert.Equal((150m, 2), (leida.GetProperty("comanda").GetProperty("total").GetDecimal(), leida.GetProperty("items").GetArrayLength()));

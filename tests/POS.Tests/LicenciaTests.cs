@@ -59,7 +59,10 @@ public class LicenciaTests(PosConLicencia pos) : IClassFixture<PosConLicencia>
         Assert.True(e.GetProperty("bloqueaAltas").GetBoolean());
         Assert.Equal(403, (await pos.Http.Post("/api/inventario/producto", new { descripcion = "Otro", unidadBase = "pieza" })).codigo);
         Assert.Equal(403, (await pos.Http.Put($"/api/inventario/producto/{prod}", new { descripcion = "X", unidadBase = "pieza" })).codigo);
-        Assert.Equal(403, (await pos.Http.Post("/api/productos")).codigo);
+        (c, e) = await pos.Http.Post($"/api/productos/{prod}/presentaciones", new { tipo = "caja", nombre = "Caja x6", factor = 6, precio = 50, esDefault = false });
+        Assert.Equal(403, c);
+        Assert.StartsWith("Licencia de demostración vencida", e.GetProperty("error").GetString());
+        Assert.Equal(0L, await pos.Sql("SELECT COUNT(*) FROM presentaciones"));
         Assert.Equal(403, (await pos.Http.Post("/api/compras/registrar", new { })).codigo);
         Assert.Equal(403, (await pos.Http.Post("/api/clientes", new { nombre = "Ana" })).codigo);
         var (cv, v) = await Tienda.Vender(pos.Http, turno, [Tienda.Linea(prod, 2, 10)], [Tienda.Pago("efectivo", 20)]);

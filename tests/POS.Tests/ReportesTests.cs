@@ -65,6 +65,7 @@ public class ReportesTests(PosServidor pos) : IClassFixture<PosServidor>
         var (_, salud) = await h.Get("/api/reportes/salud");
         Assert.Equal(80m, salud.GetProperty("resumen").GetProperty("total").GetDecimal());
         Assert.Equal(80m, salud.GetProperty("utilidad").GetProperty("ventas").GetDecimal());
+        Assert.Equal(36m, salud.GetProperty("utilidad").GetProperty("costo").GetDecimal());
         Assert.Equal(8m, salud.GetProperty("mermas").GetProperty("valor").GetDecimal());
         Assert.Equal(-5m, salud.GetProperty("caja").GetProperty("diferencia").GetDecimal());
         Assert.Equal(39m * 4, salud.GetProperty("inventario").GetProperty("valor").GetDecimal());

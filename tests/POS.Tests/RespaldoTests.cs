@@ -1,10 +1,13 @@
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Xunit;
 
 namespace POS.Tests;
 
 // Job 22: clave de respaldo (recuperacion), respaldo cifrado .mbak, restaurarlo, clave nueva,
-// y la recuperacion de emergencia rechaza un .mrec que no hizo el fabricante.
+// y la recuperacion de emergencia rechaza un .mrec que no firmo el fabricante.
 public class RespaldoTests(PosServidor pos) : IClassFixture<PosServidor>
 {
     static MultipartFormDataContent Forma(byte[] archivo, string nombre, string? clave = null)
@@ -40,7 +43,27 @@ public class RespaldoTests(PosServidor pos) : IClassFixture<PosServidor>
         var (_, nueva) = await pos.Http.Post("/api/respaldo/regenerar-clave");
         Assert.NotEqual(clave, nueva.GetProperty("recovery").GetString());
 
-        var rec = await pos.Http.PostAsync("/api/respaldo/recuperar", Forma(new byte[64], "x.mrec"));
+        var huella = (await pos.Http.Get("/api/licencia/huella")).json.GetProperty("huella").GetString()!;
+        var rec = await pos.Http.PostAsync("/api/respaldo/recuperar", Forma(Mrec("UPDATE negocio SET nombre='Mrec' WHERE id=1;", huella), "x.mrec"));
         Assert.Equal(400, (int)rec.StatusCode);
+        Assert.Contains("firma", await rec.Content.ReadAsStringAsync());
+        Assert.Equal("Antes", await pos.Sql("SELECT nombre FROM negocio WHERE id=1"));
+    }
+
+    /// <summary>Un .mrec como el que lee RespaldoCrypto (MREC1, largo, datos, firma), para esta huella,
+    /// firmado con una clave RSA de la prueba y no con la del fabricante.</summary>
+    static byte[] Mrec(string sql, string huella)
+    {
+        var dek = RandomNumberGenerator.GetBytes(32);
+        var (salt, n1, n2, t1, t2, ct1, ct2) = (RandomNumberGenerator.GetBytes(16), RandomNumberGenerator.GetBytes(12),
+            RandomNumberGenerator.GetBytes(12), new byte[16], new byte[16], new byte[sql.Length], new byte[32]);
+        using (var aes = new AesGcm(dek, 16)) aes.Encrypt(n1, Encoding.UTF8.GetBytes(sql), ct1, t1);
+        var llave = Rfc2898DeriveBytes.Pbkdf2(Encoding.UTF8.GetBytes(huella), salt, 210_000, HashAlgorithmName.SHA256, 32);
+        using (var aes = new AesGcm(llave, 16)) aes.Encrypt(n2, dek, ct2, t2);
+        var cab = JsonSerializer.SerializeToUtf8Bytes(new { creado = DateTime.UtcNow.ToString("o"), cliente = "prueba", huellaDestino = huella });
+        byte[] datos = [.. BitConverter.GetBytes(cab.Length), .. cab, .. salt, .. n2, .. t2, .. ct2, .. n1, .. t1, .. ct1];
+        using var rsa = RSA.Create(2048);
+        return [.. Encoding.ASCII.GetBytes("MREC1"), .. BitConverter.GetBytes(datos.Length), .. datos,
+            .. rsa.SignData(datos, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)];
     }
 }

@@ -13,7 +13,7 @@ public static partial class FondaEndpoints
     {
         using var c = (MySqlConnection)await db.OpenAsync();
         await using var tx = await c.BeginTransactionAsync();
-        var estado = await c.ExecuteScalarAsync<string?>("SELECT estado FROM comandas WHERE id=@id", new { id }, tx);
+        var estado = await c.ExecuteScalarAsync<string?>("SELECT estado FROM comandas WHERE id=@id FOR UPDATE", new { id }, tx);
         if (estado is null) return Results.NotFound(new { message = "Comanda no encontrada." });
         if (estado != "abierta") return Results.BadRequest(new { message = "La comanda ya no está abierta." });
 

@@ -408,13 +408,12 @@ public static class ReportesEndpoints
             dynamic? utilidad = null;
             try
             {
-                // Unlike the shift cash count, this uses no presentation factor and an inner join
-                // on products.
                 utilidad = await c.QueryFirstOrDefaultAsync(@"
                     SELECT COALESCE(SUM(vd.importe),0) AS ventas,
-                           COALESCE(SUM(p.costo * vd.cantidad),0) AS costo
+                           COALESCE(SUM(p.costo * vd.cantidad * COALESCE(pr.factor,1)),0) AS costo
                     FROM venta_detalle vd JOIN ventas v ON v.id = vd.venta_id
                     JOIN productos p ON p.id = vd.producto_id
+                    LEFT JOIN presentaciones pr ON pr.id = vd.presentacion_id
                     WHERE v.estado<>'cancelada' AND v.creado_en >= @desde", new { desde });
             }
             catch (Exception ex) { Services.Logs.Omitido("Salud del negocio: utilidad", ex); }
