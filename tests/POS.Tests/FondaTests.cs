@@ -36,8 +36,10 @@ public class FondaTests(PosServidor pos) : IClassFixture<PosServidor>
         Assert.Equal((150m, 2), (leida.GetProperty("comanda").GetProperty("total").GetDecimal(), leida.GetProperty("items").GetArrayLength()));
         Assert.Equal(400, (await h.Delete($"/api/fonda/mesas/{mesa}")).codigo);
 
-        var (cc, cobro) = await h.Post($"/api/fonda/comandas/{comanda}/cobrar?metodo=efectivo");
-        Assert.Equal(200, cc);
+        // Cobrar desde varios dispositivos a la vez: uno cobra, los demas la ven ya cobrada.
+        var cobros = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => h.Post($"/api/fonda/comandas/{comanda}/cobrar?metodo=efectivo")));
+        Assert.Equal([200, 404, 404, 404], cobros.Select(x => x.codigo).Order());
+        var cobro = cobros.Single(x => x.codigo == 200).json;
         var ventaId = cobro.GetProperty("ventaId").GetInt64();
         Assert.Equal(($"Fonda-{ventaId}", 150m), (cobro.GetProperty("folio").GetString(), cobro.GetProperty("total").GetDecimal()));
         Assert.Equal(7m, Convert.ToDecimal(await pos.Sql("SELECT existencia FROM productos WHERE id=@sopa", new { sopa })));

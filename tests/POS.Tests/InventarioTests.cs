@@ -74,6 +74,7 @@ public class InventarioTests(PosServidor pos) : IClassFixture<PosServidor>
         string[][] filas = [["Codigo", "Descripcion", "Costo", "Precio", "Depto", "Existencia", "Tipo", "IVA"],
             ["XL-1", "Azucar 1kg", "20", "28.50", "Abarrotes", "8", "pieza", "0"],
             ["XL-2", "Jamon", "90", "1,234.50", "Salchichoneria", "2.5", "Granel", "16%"],
+            ["XL-2", "Jamon", "", "", "", "", "", ""],
             ["XL-3", "", "1", "1", "", "", "", ""]];
         for (var r = 0; r < filas.Length; r++)
         {
@@ -87,15 +88,16 @@ public class InventarioTests(PosServidor pos) : IClassFixture<PosServidor>
         var (c1, prev) = await Almacen.Subir(h, "/api/inventario/excel/preview", xlsx, "lista.xlsx");
         Assert.Equal(200, c1);
         Assert.Equal(8, prev.GetProperty("columnas").GetArrayLength());
-        Assert.Equal(3, prev.GetProperty("totalFilas").GetInt32());
+        Assert.Equal(4, prev.GetProperty("totalFilas").GetInt32());
         Assert.Equal("Jamon", prev.GetProperty("filas")[1].GetProperty("1").GetString());
 
         var mapeo = """{"codigo":0,"descripcion":1,"costo":2,"precioVenta":3,"departamento":4,"existencia":5,"tipoVenta":6,"iva":7}""";
         var (c2, imp) = await Almacen.Subir(h, "/api/inventario/excel/importar", xlsx, "lista.xlsx", ("mapeo", mapeo));
         Assert.Equal(200, c2);
-        Assert.Equal((1, 1, 1), (imp.GetProperty("insertados").GetInt32(), imp.GetProperty("actualizados").GetInt32(), imp.GetProperty("omitidos").GetInt32()));
+        Assert.Equal((1, 2, 1), (imp.GetProperty("insertados").GetInt32(), imp.GetProperty("actualizados").GetInt32(), imp.GetProperty("omitidos").GetInt32()));
         var azucar = await Almacen.Fila(h, "XL-1");
         Assert.Equal(("Azucar 1kg", 28.5m, 8m), (azucar.GetProperty("descripcion").GetString(), azucar.GetProperty("precioBase").GetDecimal(), azucar.GetProperty("existencia").GetDecimal()));
+        // El renglon repetido de XL-2 trae celdas en blanco: no cambian precio, IVA ni tipo de venta.
         var jamon = await Almacen.Fila(h, "XL-2");
         Assert.Equal((1234.5m, 0.16m, true, "kg"), (jamon.GetProperty("precioBase").GetDecimal(), jamon.GetProperty("ivaTasa").GetDecimal(),
             jamon.GetProperty("esGranel").GetBoolean(), jamon.GetProperty("unidadBase").GetString()));

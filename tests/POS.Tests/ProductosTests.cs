@@ -58,8 +58,9 @@ public class ProductosTests(PosServidor pos) : IClassFixture<PosServidor>
         var (h, _) = await Almacen.Usuario(pos, "inventario,inventario_editar");
         var id = await Almacen.Producto(h, "REF1", 15m, depto: "Bebidas");
         var (c, _) = await h.Put($"/api/inventario/producto/{id}", new { sku = "REF1", descripcion = "Refresco 600", unidadBase = "pieza",
-            costo = 10m, precioBase = 16m, stockMinimo = 2m, ivaTasa = 0.16m, departamento = "Bebidas" });
+            costo = 10m, precioBase = 16m, stockMinimo = 2m, ivaTasa = 0.16m, departamento = "Bebidas", claveSat = "50202306", unidadSat = "H87" });
         Assert.Equal(200, c);
+        Assert.Equal("50202306/H87", await pos.Sql("SELECT CONCAT(clave_sat,'/',unidad_sat) FROM productos WHERE id=@id", new { id }));
         var (_, lista) = await h.Get("/api/productos?q=Refresco");
         var p = Assert.Single(lista.EnumerateArray());
         Assert.Equal(16m, p.GetProperty("precioBase").GetDecimal());

@@ -123,6 +123,37 @@ public class TurnosVentasTests(PosServidor pos) : IClassFixture<PosServidor>
     }
 
     [Fact]
+    public async Task Cancelaciones_a_la_vez_y_devolucion_en_turno_cerrado()
+    {
+        var h = pos.Http;
+        var p = await Tienda.Producto(h, "Jugo", 10, 5, 100);
+        var t = await Tienda.AbrirTurno(h, "V2", 0);
+        long Id((int, JsonElement) r) => r.Item2.GetProperty("ventaId").GetInt64();
+        // Una presentacion que no existe descuenta como pieza (factor 1).
+        Assert.Equal(200, (await Tienda.Vender(h, t, [Tienda.Linea(p, 3, 10, 999999)], [Tienda.Pago("efectivo", 30)])).Item1);
+        Assert.Equal(97m, await Tienda.Existencia(pos, p));
+
+        // Cancelar la misma venta, o la misma partida, varias veces a la vez repone una sola vez.
+        var a = Id(await Tienda.Vender(h, t, [Tienda.Linea(p, 5, 10)], [Tienda.Pago("efectivo", 50)]));
+        var b = Id(await Tienda.Vender(h, t, [Tienda.Linea(p, 5, 10)], [Tienda.Pago("efectivo", 50)]));
+        var detB = Convert.ToInt64(await pos.Sql("SELECT id FROM venta_detalle WHERE venta_id=@b", new { b }));
+        var r = await Task.WhenAll(Enumerable.Range(0, 4).SelectMany(_ => new[] {
+            h.Post($"/api/ventas/{a}/cancelar", new { usuarioId = 1 }),
+            h.Post($"/api/ventas/{b}/cancelar-lineas", new { usuarioId = 1, lineas = new[] { new { detalleId = detB, cantidad = 5 } } }) }));
+        Assert.Equal(2, r.Count(x => x.Item1 == 200));
+        Assert.Equal(97m, await Tienda.Existencia(pos, p));
+
+        // En un turno cerrado solo devuelve un administrador: cuenta la sesion, no el usuarioId que se manda.
+        var v = Id(await Tienda.Vender(h, t, [Tienda.Linea(p, 2, 10)], [Tienda.Pago("efectivo", 20)]));
+        var det = Convert.ToInt64(await pos.Sql("SELECT id FROM venta_detalle WHERE venta_id=@v", new { v }));
+        Assert.Equal(200, (await h.Post($"/api/turnos/{t}/cerrar", new { totalEfectivo = 0 })).Item1);
+        var (cajero, _) = await Almacen.Usuario(pos, "ventas,ventas_cancelar");
+        var devolver = new { usuarioId = 1, lineas = new[] { new { detalleId = det, cantidad = 1 } } };
+        Assert.Equal(400, (await cajero.Post($"/api/ventas/{v}/cancelar-lineas", devolver)).Item1);
+        Assert.Equal(200, (await h.Post($"/api/ventas/{v}/cancelar-lineas", devolver)).Item1);
+    }
+
+    [Fact]
     public async Task Ventas_pausadas()
     {
         var h = pos.Http;

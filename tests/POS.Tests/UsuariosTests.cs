@@ -65,5 +65,7 @@ public class UsuariosTests(PosServidor pos) : IClassFixture<PosServidor>
         Assert.DoesNotContain((await pos.Anonimo.Get("/api/usuarios/login")).Item2.EnumerateArray(), u => u.GetProperty("usuario").GetString() == "ana");
         Assert.Equal(404, (await h.Delete("/api/usuarios/999999?usuarioId=1")).Item1);
         Assert.Equal(400, (await h.Delete("/api/usuarios/1?usuarioId=1")).Item1);
+        // Tampoco al editarlo se deja el sistema sin un administrador activo.
+        Assert.Equal(400, (await h.Put("/api/usuarios/1", new { usuario = "admin", nombre = "Administrador", rol = "admin", permisos = "", activo = false })).Item1);
     }
 }

@@ -83,7 +83,7 @@ public static class ComprasEndpoints
                     new { r.ProductoId, r.Cantidad, r.CostoUnitario, r.PrecioVenta, r.Proveedor, total, r.UsuarioId }, tx);
 
                 await tx.CommitAsync();
-                await Bitacora.RegistrarAsync(conn, r.UsuarioId ?? 0, "Registró compra",
+                await Bitacora.RegistrarAsync(conn, r.UsuarioId, "Registró compra",
                     $"producto {r.ProductoId} · cant {r.Cantidad}" + (r.Proveedor is null ? "" : " · " + r.Proveedor));
                 return Results.Ok(new { ok = true });
             }

@@ -76,11 +76,11 @@ public static class ConfigEndpoints
             {
                 using var c = await db.OpenAsync();
                 var row = await c.QueryFirstOrDefaultAsync(
-                    @"SELECT n.nombre, l.actualizado
-                        FROM negocio n LEFT JOIN negocio_logo l ON l.id = 1
-                       WHERE n.id = 1");
+                    @"SELECT (SELECT nombre FROM negocio WHERE id = 1) AS nombre,
+                             (SELECT actualizado FROM negocio_logo WHERE id = 1) AS actualizado");
                 string nombre = row?.nombre ?? "";
-                // The LEFT JOIN leaves actualizado null when no logo row exists, so that null
+                // Each value comes from its own subquery, so a logo saved before the business data
+                // still counts; actualizado is null only when no logo row exists, and that null
                 // alone drives tieneLogo.
                 var actualizado = (DateTime?)row?.actualizado;
                 return Results.Ok(new

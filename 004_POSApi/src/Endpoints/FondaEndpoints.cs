@@ -77,6 +77,8 @@ public static partial class FondaEndpoints
             await using var tx = await c.BeginTransactionAsync();
             try
             {
+                // Bloquea la mesa: dos meseros que abren a la vez se forman y el segundo ve la comanda del primero.
+                await c.ExecuteAsync("SELECT id FROM mesas WHERE id=@MesaId FOR UPDATE", req, tx);
                 var abierta = await c.ExecuteScalarAsync<long>(
                     "SELECT COUNT(*) FROM comandas WHERE mesa_id=@MesaId AND estado='abierta'", req, tx);
                 if (abierta > 0)
@@ -137,7 +139,7 @@ public static partial class FondaEndpoints
             await using var tx = await c.BeginTransactionAsync();
             try
             {
-                var com = await c.QueryFirstOrDefaultAsync("SELECT * FROM comandas WHERE id=@id AND estado='abierta'", new { id }, tx);
+                var com = await c.QueryFirstOrDefaultAsync("SELECT * FROM comandas WHERE id=@id AND estado='abierta' FOR UPDATE", new { id }, tx);
                 if (com is null)
                 {
                     await tx.RollbackAsync();
@@ -245,7 +247,7 @@ public static partial class FondaEndpoints
             await using var tx = await c.BeginTransactionAsync();
             try
             {
-                var com = await c.QueryFirstOrDefaultAsync("SELECT mesa_id, estado FROM comandas WHERE id=@id", new { id }, tx);
+                var com = await c.QueryFirstOrDefaultAsync("SELECT mesa_id, estado FROM comandas WHERE id=@id FOR UPDATE", new { id }, tx);
                 if (com is null) { await tx.RollbackAsync(); return Results.NotFound(new { message = "Comanda no encontrada." }); }
                 if ((string)(Convert.ToString(com.estado) ?? "") != "abierta") { await tx.RollbackAsync(); return Results.BadRequest(new { message = "Solo se pueden cancelar comandas abiertas." }); }
                 int? mesaId = com.mesa_id == null ? null : Convert.ToInt32(com.mesa_id);

@@ -87,10 +87,10 @@ public static class InventarioEndpoints
                         unidad_base=@UnidadBase, costo=@Costo, precio_base=@PrecioBase,
                         precio_mayoreo=@PrecioMayoreo, stock_minimo=@StockMinimo, stock_maximo=@StockMaximo,
                         iva_tasa=@IvaTasa, departamento=@Departamento, ambito=COALESCE(@Ambito,'tienda'),
-                        controla_stock=@ControlaStock
+                        clave_sat=@ClaveSat, unidad_sat=@UnidadSat, controla_stock=@ControlaStock
                   WHERE id=@id",
                 new { id, p.Sku, p.Descripcion, p.EsGranel, p.UnidadBase, p.Costo, p.PrecioBase, p.PrecioMayoreo,
-                      p.StockMinimo, p.StockMaximo, p.IvaTasa, p.Departamento, p.Ambito, p.ControlaStock });
+                      p.StockMinimo, p.StockMaximo, p.IvaTasa, p.Departamento, p.Ambito, p.ClaveSat, p.UnidadSat, p.ControlaStock });
             return Results.Ok();
         });
 
@@ -321,7 +321,8 @@ public static class InventarioEndpoints
                         var cell = row.GetCell(i.Value);
                         return cell is null ? 0 : NumCell(cell);
                     }
-                    decimal? Opt(int? i) => i is null or < 0 ? null : (decimal?)ColNum(i);
+                    // Una celda en blanco no cambia el dato (null), igual que una columna sin mapear.
+                    decimal? Opt(int? i) => i is null or < 0 || Col(i) == "" ? null : (decimal?)ColNum(i);
 
                     var desc = Col(mapeo.Descripcion);
                     if (string.IsNullOrWhiteSpace(desc)) { omitidos++; continue; }
@@ -330,7 +331,8 @@ public static class InventarioEndpoints
                     // Sólo decide granel si hay columna mapeada Y la celda trae un valor reconocible
                     // (en blanco/desconocido no se toca, para no confundir "pieza" con "granel").
                     int? esG = mapeo.TipoVenta is { } tvCol && tvCol >= 0
-                        ? (tipo.Contains("granel") || tipo.Contains("peso") || tipo.Contains("kg") ? 1 : 0)
+                        ? (tipo.Contains("granel") || tipo.Contains("peso") || tipo.Contains("kg") ? 1
+                           : tipo.Contains("pieza") || tipo.Contains("pz") ? 0 : null)
                         : null;
                     string? unidad = esG is null ? null : (esG == 1 ? "kg" : "pieza");
 
@@ -347,8 +349,8 @@ public static class InventarioEndpoints
                         exist = Opt(mapeo.Existencia),
                         smin = Opt(mapeo.StockMinimo),
                         smax = Opt(mapeo.StockMaximo),
-                        iva = mapeo.Iva is >= 0 ? (decimal?)NormalizarTasa(ColNum(mapeo.Iva)) : null,
-                        imp2 = mapeo.Impuesto2 is >= 0 ? (decimal?)NormalizarTasa(ColNum(mapeo.Impuesto2)) : null,
+                        iva = Opt(mapeo.Iva) is decimal tasa ? (decimal?)NormalizarTasa(tasa) : null,
+                        imp2 = Opt(mapeo.Impuesto2) is decimal tasa2 ? (decimal?)NormalizarTasa(tasa2) : null,
                         clave = string.IsNullOrWhiteSpace(Col(mapeo.ClaveSat)) ? null : Col(mapeo.ClaveSat),
                         unidadSat = string.IsNullOrWhiteSpace(Col(mapeo.UnidadSat)) ? null : Col(mapeo.UnidadSat),
                     };

@@ -97,7 +97,7 @@ public static class ReportesEndpoints
                       JOIN ventas v ON v.id = vd.venta_id
                       LEFT JOIN productos p ON p.id = vd.producto_id
                       WHERE v.turno_id=@id AND v.estado<>'cancelada'
-                      GROUP BY departamento ORDER BY importe DESC", new { id });
+                      GROUP BY 1 ORDER BY importe DESC", new { id });
             }
             catch { porDepto = Array.Empty<dynamic>(); }
 
@@ -270,7 +270,7 @@ public static class ReportesEndpoints
                   JOIN productos p ON p.id = vd.producto_id
                   LEFT JOIN presentaciones pr ON pr.id = vd.presentacion_id
                   WHERE v.estado<>'cancelada' AND v.creado_en >= @d AND v.creado_en < @h
-                  GROUP BY departamento ORDER BY total DESC", new { d, h });
+                  GROUP BY 1 ORDER BY total DESC", new { d, h });
             var porMetodo = await c.QueryAsync(@"
                 SELECT pg.metodo, COUNT(DISTINCT v.id) AS tickets, COALESCE(SUM(pg.monto),0) AS monto
                   FROM pagos pg JOIN ventas v ON v.id = pg.venta_id
@@ -283,7 +283,7 @@ public static class ReportesEndpoints
                   FROM inventario_movimientos m JOIN productos p ON p.id = m.producto_id
                   WHERE m.tipo IN ('merma','ajuste') AND m.cantidad < 0
                     AND m.creado_en >= @d AND m.creado_en < @h
-                  GROUP BY departamento ORDER BY cantidad DESC", new { d, h });
+                  GROUP BY 1 ORDER BY cantidad DESC", new { d, h });
             return Results.Ok(new
             {
                 desde = d,
@@ -314,7 +314,7 @@ public static class ReportesEndpoints
                    JOIN productos p ON p.id = vd.producto_id
                    LEFT JOIN presentaciones pr ON pr.id = vd.presentacion_id
                    WHERE v.estado<>'cancelada' AND v.creado_en >= " + desde + @"
-                   GROUP BY departamento ORDER BY total DESC");
+                   GROUP BY 1 ORDER BY total DESC");
             var resumen = await c.QueryFirstOrDefaultAsync(@"
                 SELECT COUNT(DISTINCT v.id) AS ventas, COALESCE(SUM(vd.importe),0) AS total,
                           COALESCE(SUM(vd.cantidad * COALESCE(pr.factor,1) * p.costo),0) AS costoEstimado,
@@ -338,7 +338,7 @@ public static class ReportesEndpoints
                           COALESCE(SUM(ABS(m.cantidad) * p.costo),0) AS costoEstimado
                    FROM inventario_movimientos m JOIN productos p ON p.id = m.producto_id
                    WHERE m.tipo IN ('merma','ajuste') AND m.cantidad < 0 AND m.creado_en >= " + desde + @"
-                   GROUP BY departamento ORDER BY cantidad DESC");
+                   GROUP BY 1 ORDER BY cantidad DESC");
             var detalle = await c.QueryAsync(@"
                 SELECT m.creado_en AS fecha, p.descripcion, m.tipo, m.cantidad,
                           m.referencia AS motivo, p.costo,

@@ -76,6 +76,13 @@ public static class UsuariosEndpoints
                     return Results.BadRequest(new { error = "Solo un administrador puede editar supervisores o administradores." });
                 AplicarLimiteSupervisor(rolLlamante, r);
             }
+            // Como al eliminar: el último administrador activo no pierde el rol ni se desactiva.
+            if (r.Rol != "admin" || !r.Activo)
+            {
+                var esAdmin = await c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM usuarios WHERE id=@id AND rol='admin' AND activo=1", new { id });
+                var otros = await c.ExecuteScalarAsync<long>("SELECT COUNT(*) FROM usuarios WHERE id<>@id AND rol='admin' AND activo=1", new { id });
+                if (esAdmin > 0 && otros == 0) return Results.BadRequest(new { error = "No puedes quitar ni desactivar el último administrador." });
+            }
             if (!string.IsNullOrWhiteSpace(r.Password))
             {
                 var hash = BCrypt.Net.BCrypt.HashPassword(r.Password);

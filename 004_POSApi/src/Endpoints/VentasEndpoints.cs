@@ -4,6 +4,7 @@ using Dapper;
 using MySqlConnector;
 using POS.Api.Data;
 using POS.Api.Models;
+using POS.Api.Services;
 namespace POS.Api.Endpoints;
 
 public static class VentasEndpoints
@@ -94,7 +95,7 @@ public static class VentasEndpoints
                     await conn.ExecuteAsync(
                         @"INSERT INTO pagos (venta_id, metodo, monto, recibido, referencia)
                           VALUES (@ventaId, @Metodo, @Monto, @Recibido, @Referencia)",
-                        new { ventaId, p.Metodo, p.Monto, p.Recibido, p.Referencia }, tx);
+                        new { ventaId, p.Metodo, Monto = p.Metodo == "credito" ? creditoMonto : p.Monto, p.Recibido, p.Referencia }, tx);
                     if (p.Metodo == "efectivo") { montoEfectivo += p.Monto; recibidoEfectivo += p.Recibido ?? p.Monto; }
                 }
 
@@ -155,7 +156,7 @@ public static class VentasEndpoints
             try
             {
                 var v = await conn.QueryFirstOrDefaultAsync(
-                    "SELECT folio, total, estado, cliente_id FROM ventas WHERE id=@id", new { id }, tx);
+                    "SELECT folio, total, estado, cliente_id FROM ventas WHERE id=@id FOR UPDATE", new { id }, tx);
                 if (v == null) { await tx.RollbackAsync(); return Results.NotFound(); }
                 string estado = v.estado;
                 if (estado == "cancelada")
@@ -172,8 +173,8 @@ public static class VentasEndpoints
                 foreach (var l in lineas)
                 {
                     decimal factor = l.presentacion_id == null ? 1m :
-                        await conn.ExecuteScalarAsync<decimal>(
-                            "SELECT factor FROM presentaciones WHERE id=@p", new { p = (int)l.presentacion_id }, tx);
+                        await conn.ExecuteScalarAsync<decimal?>(
+                            "SELECT factor FROM presentaciones WHERE id=@p", new { p = (int)l.presentacion_id }, tx) ?? 1m;
                     decimal baseQty = (decimal)l.cantidad * factor;
                     int ctrl = await conn.ExecuteScalarAsync<int>(
                         "SELECT COALESCE(controla_stock,1) FROM productos WHERE id=@pid", new { pid = (int)l.producto_id }, tx);
@@ -217,7 +218,7 @@ public static class VentasEndpoints
         // ===== POST /api/ventas/{id}/cancelar-lineas — cancela cantidades de partidas
         //        indicadas, repone inventario y ajusta pagos y crédito.
         // Solo se cancela lo que falta: si ya se cancelaron cantidades antes, se ignoran.
-        g.MapPost("/{id:long}/cancelar-lineas", async (Db db, long id, CancelarLineasReq req) =>
+        g.MapPost("/{id:long}/cancelar-lineas", async (Db db, TokenStore store, HttpContext http, long id, CancelarLineasReq req) =>
         {
             if (req.Lineas == null || req.Lineas.Count == 0)
                 return Results.BadRequest(new { mensaje = "No hay artículos para cancelar." });
@@ -227,7 +228,7 @@ public static class VentasEndpoints
             try
             {
                 var v = await conn.QueryFirstOrDefaultAsync(
-                    "SELECT folio, subtotal, total, estado, cliente_id, turno_id FROM ventas WHERE id=@id", new { id }, tx);
+                    "SELECT folio, subtotal, total, estado, cliente_id, turno_id FROM ventas WHERE id=@id FOR UPDATE", new { id }, tx);
                 if (v == null) { await tx.RollbackAsync(); return Results.NotFound(); }
                 string estado = v.estado;
                 if (estado == "cancelada")
@@ -235,8 +236,10 @@ public static class VentasEndpoints
                     await tx.RollbackAsync();
                     return Results.BadRequest(new { mensaje = "La venta ya está cancelada." });
                 }
+                // El rol es el de la sesión que llama (X-POS-Token), no el del usuarioId que manda el cliente.
+                store.Validar(http.Request.Headers["X-POS-Token"].FirstOrDefault()!, out var sesion);
                 string rolU = await conn.ExecuteScalarAsync<string>(
-                    "SELECT rol FROM usuarios WHERE id=@u", new { u = req.UsuarioId }, tx) ?? "cajero";
+                    "SELECT rol FROM usuarios WHERE id=@u", new { u = sesion?.UserId }, tx) ?? "cajero";
                 if (rolU != "admin")
                 {
                     var tstate = await conn.ExecuteScalarAsync<string>(
@@ -269,8 +272,8 @@ public static class VentasEndpoints
                     if (cancelar <= 0) continue;
 
                     decimal factor = d.presentacion_id == null ? 1m :
-                        await conn.ExecuteScalarAsync<decimal>(
-                            "SELECT factor FROM presentaciones WHERE id=@p", new { p = (int)d.presentacion_id }, tx);
+                        await conn.ExecuteScalarAsync<decimal?>(
+                            "SELECT factor FROM presentaciones WHERE id=@p", new { p = (int)d.presentacion_id }, tx) ?? 1m;
                     int ctrl = await conn.ExecuteScalarAsync<int>(
                         "SELECT COALESCE(controla_stock,1) FROM productos WHERE id=@pid", new { pid = (int)d.producto_id }, tx);
 

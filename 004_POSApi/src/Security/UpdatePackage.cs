@@ -125,9 +125,11 @@ public static class UpdatePackage
                                                HashAlgorithmName.SHA256, 32);
         var zip = new byte[cifrado.Length];
         using var aes = new AesGcm(key, TagLen);
-        // A wrong password or altered data makes Decrypt throw AuthenticationTagMismatchException,
-        // not InvalidDataException.
-        aes.Decrypt(nonce, cifrado, tag, zip);
+        // A wrong password or altered data fails the tag check; it is reported as
+        // InvalidDataException, like a bad signature.
+        try { aes.Decrypt(nonce, cifrado, tag, zip); }
+        catch (AuthenticationTagMismatchException)
+        { throw new InvalidDataException("La contraseña del paquete no es correcta o el paquete está dañado."); }
         return (cab.version, zip);
     }
 

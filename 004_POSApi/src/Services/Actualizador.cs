@@ -284,7 +284,7 @@ public sealed class ActualizadorBackground : Microsoft.Extensions.Hosting.Backgr
         try { await Task.Delay(TimeSpan.FromMinutes(2), stop); }
         catch { return; }
         // Checks once per hour and only acts inside the night window; a new scope per pass gives a
-        // fresh Actualizador, and errors are swallowed so the loop keeps running.
+        // fresh Actualizador, and errors and refusals are logged while the loop keeps running.
         while (!stop.IsCancellationRequested)
         {
             try
@@ -292,9 +292,12 @@ public sealed class ActualizadorBackground : Microsoft.Extensions.Hosting.Backgr
                 using var scope = _scopes.CreateScope();
                 var act = scope.ServiceProvider.GetRequiredService<Actualizador>();
                 if (act.Configurado && act.EnHorarioNocturno)
-                    await act.BuscarYAplicarAsync();
+                {
+                    var (ok, msg) = await act.BuscarYAplicarAsync();
+                    if (!ok) Logs.Warn("Actualizador: revisión nocturna: " + msg);
+                }
             }
-            catch { }
+            catch (Exception ex) { Logs.Error("Actualizador: revisión nocturna", ex); }
             try { await Task.Delay(TimeSpan.FromHours(1), stop); }
             catch { break; }
         }

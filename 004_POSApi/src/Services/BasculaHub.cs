@@ -9,6 +9,8 @@ namespace POS.Api.Services;
 public sealed class BasculaHub
 {
     private readonly ConcurrentDictionary<Guid, WebSocket> _clientes = new();
+    // Un envío a la vez: un WebSocket no admite dos SendAsync simultáneos.
+    private readonly SemaphoreSlim _envio = new(1, 1);
     public decimal PesoActual { get; private set; }
     public bool Estable { get; private set; }
     public string Estado { get; private set; } = "desconectada";
@@ -36,13 +38,18 @@ public sealed class BasculaHub
                       $"\"estable\":{(Estable ? "true" : "false")}," +
                       $"\"estado\":\"{Estado}\"}}";
         byte[] bytes = Encoding.UTF8.GetBytes(json);
-        foreach (var (id, ws) in _clientes)
+        await _envio.WaitAsync();
+        try
         {
-            // Closed or failing sockets are dropped here, so clients that disconnect without
-            // calling Quitar are also removed.
-            if (ws.State != WebSocketState.Open) { _clientes.TryRemove(id, out _); continue; }
-            try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None); }
-            catch { _clientes.TryRemove(id, out _); }
+            foreach (var (id, ws) in _clientes)
+            {
+                // Closed or failing sockets are dropped here, so clients that disconnect without
+                // calling Quitar are also removed.
+                if (ws.State != WebSocketState.Open) { _clientes.TryRemove(id, out _); continue; }
+                try { await ws.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None); }
+                catch { _clientes.TryRemove(id, out _); }
+            }
         }
+        finally { _envio.Release(); }
     }
 }

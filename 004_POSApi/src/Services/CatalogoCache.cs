@@ -63,8 +63,8 @@ public class CatalogoCache
                         finally { Interlocked.Exchange(ref _recargando, 0); }
                     });
                 }
-                // Returns the live list; AjustarExistencia and FijarExistencia replace elements in
-                // place, so a caller enumerating it can see entries change.
+                // Returns the current list; AjustarExistencia and FijarExistencia swap in a changed
+                // copy, so a caller enumerating it never sees it change.
                 return _ordenados;
             }
         }
@@ -122,8 +122,9 @@ public class CatalogoCache
             if (!_pos.TryGetValue(productoId, out int i)) return;
             var p = _ordenados[i];
             // Records are immutable, so the entry is replaced by a copy; for example, stock 10
-            // with delta -2.5 becomes 7.5.
-            _ordenados[i] = p with { Existencia = p.Existencia + delta };
+            // with delta -2.5 becomes 7.5. The list is copied too, so searches running on the old
+            // one are not disturbed.
+            _ordenados = new List<ProductoCache>(_ordenados) { [i] = p with { Existencia = p.Existencia + delta } };
         }
     }
 
@@ -134,7 +135,7 @@ public class CatalogoCache
         {
             if (!_pos.TryGetValue(productoId, out int i)) return;
             var p = _ordenados[i];
-            _ordenados[i] = p with { Existencia = valor };
+            _ordenados = new List<ProductoCache>(_ordenados) { [i] = p with { Existencia = valor } };
         }
     }
 

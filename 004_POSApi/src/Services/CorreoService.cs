@@ -43,7 +43,7 @@ public static class CorreoService
 
         using var msg = new MailMessage
         {
-            From = new MailAddress(string.IsNullOrWhiteSpace(cfg.Usuario) ? cfg.Para : cfg.Usuario),
+            From = new MailAddress(string.IsNullOrWhiteSpace(cfg.Usuario) ? cfg.Para.Split(',', ';')[0].Trim() : cfg.Usuario),
             Subject = asunto,
             Body = html,
             IsBodyHtml = true,
@@ -69,9 +69,8 @@ public static class CorreoService
         var destinos = cfg.Para.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (destinos.Length == 0)
             throw new InvalidOperationException("Sin destinatario de correo.");
-        // With no user configured, the sender falls back to the whole Para field as written, which
-        // may hold several addresses.
-        var from = string.IsNullOrWhiteSpace(cfg.Usuario) ? cfg.Para : cfg.Usuario;
+        // With no user configured, the sender falls back to the first address of Para.
+        var from = string.IsNullOrWhiteSpace(cfg.Usuario) ? destinos[0] : cfg.Usuario;
 
         // A single 25-second budget covers connect, TLS handshake and the whole dialogue; when it
         // runs out, the pending operation is cancelled and the exception reaches the caller.

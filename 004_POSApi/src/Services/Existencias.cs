@@ -29,12 +29,12 @@ public static class Existencias
         string folio, int usuarioId)
     {
         // Stock is kept in base units. For example, with factor 130 and cantidad 2, baseQty is
-        // 260. With no presentation, the factor is 1.
+        // 260. With no presentation, or one with no row, the factor is 1.
         decimal factor = presentacionId is null
             ? 1m
-            : await c.ExecuteScalarAsync<decimal>(
+            : await c.ExecuteScalarAsync<decimal?>(
                 "SELECT factor FROM presentaciones WHERE id=@id",
-                new { id = presentacionId }, transaction: tx);
+                new { id = presentacionId }, transaction: tx) ?? 1m;
         var baseQty = cantidad * factor;
 
         // FOR UPDATE locks the product row inside tx, so two concurrent sales cannot both read the

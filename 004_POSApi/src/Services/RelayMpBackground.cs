@@ -65,6 +65,7 @@ public sealed class RelayMpBackground : BackgroundService
         req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", pull);
         HttpResponseMessage resp;
         try { resp = await cli.SendAsync(req, stop); } catch { return; }
+        using var _ = resp;
         // On a failed pull the cursor stays put and the same range is requested next pass.
         if (!resp.IsSuccessStatusCode) return;
         var body = await resp.Content.ReadAsStringAsync(stop);
@@ -97,7 +98,12 @@ public sealed class RelayMpBackground : BackgroundService
                         var r = await mp.EstadoCobroAsync(token, dataId, stop);
                         await c.ExecuteAsync("UPDATE webhook_mp_eventos SET estado=@e WHERE clave=@clave", new { e = r.Estado, clave });
                     }
-                    catch { /* siguiente vuelta */ }
+                    catch
+                    {
+                        // Siguiente vuelta: se quita el evento y el cursor no avanza, así el relay lo vuelve a mandar.
+                        await c.ExecuteAsync("DELETE FROM webhook_mp_eventos WHERE clave=@clave", new { clave });
+                        ultimo = cfg.Cursor;
+                    }
                 }
             }
         }

@@ -61,11 +61,11 @@ public sealed class TokenStore
 
         // Cada peticion valida con exito el token lo refresca, asi una
         // sesion activa no expira mientras se esta usando.
-        t = t with { UltimoUso = ahora };
-        // The refreshed record is written back under the same key; info returns that copy, with
-        // UltimoUso set to now.
-        _tokens[token] = t;
-        info = t;
+        var nuevo = t with { UltimoUso = ahora };
+        // The refreshed record replaces the one read above only while the token is still there;
+        // a token removed meanwhile (logout, deactivation) stays removed and is refused.
+        if (!_tokens.TryUpdate(token, nuevo, t) && !_tokens.ContainsKey(token)) return false;
+        info = nuevo;
         return true;
     }
 
