@@ -42,21 +42,17 @@ public sealed class LoginThrottle
             _ => new Estado { Fallos = 1, Desde = ahora },
             (_, e) =>
             {
-                // The shared Estado is changed under its own lock, so concurrent failures all count.
-                lock (e)
+                // A failure after the window has passed, or after a block has expired, starts a
+                // fresh count at 1 instead of adding to the old one.
+                if (ahora - e.Desde > TimeSpan.FromMinutes(VentanaMinutos) || e.BloqueadoHasta != null && ahora > e.BloqueadoHasta)
+                { e.Fallos = 1; e.Desde = ahora; e.BloqueadoHasta = null; }
+                else
                 {
-                    // A failure after the window has passed, or after a block has expired, starts a
-                    // fresh count at 1 instead of adding to the old one.
-                    if (ahora - e.Desde > TimeSpan.FromMinutes(VentanaMinutos) || e.BloqueadoHasta != null && ahora > e.BloqueadoHasta)
-                    { e.Fallos = 1; e.Desde = ahora; e.BloqueadoHasta = null; }
-                    else
-                    {
-                        e.Fallos++;
-                        // With the default values, the fifth failure within 10 minutes blocks the key
-                        // until 10 minutes after that failure; further failures while blocked push the
-                        // block forward.
-                        if (e.Fallos >= MaxFallos) e.BloqueadoHasta = ahora.AddMinutes(BloqueoMinutos);
-                    }
+                    e.Fallos++;
+                    // With the default values, the fifth failure within 10 minutes blocks the key
+                    // until 10 minutes after that failure; further failures while blocked push the
+                    // block forward.
+                    if (e.Fallos >= MaxFallos) e.BloqueadoHasta = ahora.AddMinutes(BloqueoMinutos);
                 }
                 return e;
             });
