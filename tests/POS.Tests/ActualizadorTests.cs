@@ -7,7 +7,7 @@ namespace POS.Tests;
 // si la migracion falla restaura el respaldo (2); sin argumentos suficientes sale con 1.
 public class ActualizadorTests(PosServidor pos) : IClassFixture<PosServidor>
 {
-    static string Exe => Path.Combine(Entorno.Salida("001_part"), "Actualizador");
+    static string Exe => Path.Combine(Entorno.Salida("Actualizador"), "Actualizador");
 
     int Actualizar(string staging, Dictionary<string, string> env)
     {
