@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-# Sustituto de la báscula serie (RS-232) que leen el Agente Marchante (002_part, Bascula.cs:
+# Sustituto de la báscula serie (RS-232) que leen el Agente Marchante (AgenteMarchante, Bascula.cs:
 # manda "P" y espera una línea "ST,GS,+001.250kg") y el BasculaService del POS (004, solo escucha).
 # Abre un pseudo-terminal y deja un enlace simbólico en la ruta dada, que sirve como puerto serie.
 # El peso sale del archivo --peso, leído en cada trama: "1.25" o "-0.3", y opcionalmente "US"

@@ -1,5 +1,5 @@
 #!/bin/sh
-# Sustituto de la impresora de tickets serie (RS-232) del Agente Marchante (002_part, Impresora.cs
+# Sustituto de la impresora de tickets serie (RS-232) del Agente Marchante (AgenteMarchante, Impresora.cs
 # con --impresora-com=): un pseudo-terminal cuyo enlace simbólico ENLACE hace de puerto serie;
 # todo lo que se escribe en él queda, byte a byte, al final de ARCHIVO.
 # Uso: impresora.sh ENLACE ARCHIVO      (requiere socat)

@@ -34,7 +34,7 @@ sealed class Agente : IDisposable
     public Agente(string? json = null, bool impresoraSerie = true)
     {
         var exeDir = Path.Combine(Dir, "bin");
-        Entorno.CopiarCarpeta(Entorno.Salida("002_part"), exeDir);
+        Entorno.CopiarCarpeta(Entorno.Salida("AgenteMarchante"), exeDir);
         if (json != null) File.WriteAllText(Path.Combine(exeDir, "agente-marchante.json"), json);
         File.WriteAllText(Peso, "1.25");
         string bas = Path.Combine(Dir, "ttyBASCULA"), imp = Path.Combine(Dir, "ttyIMPRESORA");
