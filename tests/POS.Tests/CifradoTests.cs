@@ -17,7 +17,7 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
     public void CifrarConfig_cifra_respalda_y_es_idempotente()
     {
         var dir = Entorno.Temporal("cifrar");
-        Entorno.CopiarCarpeta(Entorno.Salida("003_part"), dir);
+        Entorno.CopiarCarpeta(Entorno.Salida("CifrarConfig"), dir);
         var exe = Path.Combine(dir, "CifrarConfig");
         var vacia = Entorno.Temporal("cifrar-vacia");
         var (cod, salida) = Entorno.Correr(exe, "", vacia, entrada: "\n");
@@ -83,7 +83,7 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
     static string Carpeta(int puerto, string maria)
     {
         var dir = Entorno.Temporal("lanzador");
-        foreach (var p in new[] { "004_POSApi", "003_part", "005_part" }) Entorno.CopiarCarpeta(Entorno.Salida(p), dir);
+        foreach (var p in new[] { "004_POSApi", "CifrarConfig", "005_part" }) Entorno.CopiarCarpeta(Entorno.Salida(p), dir);
         File.Copy(Path.Combine(dir, "POS"), Path.Combine(dir, "POS.exe"));
         var archivo = Path.Combine(dir, "appsettings.json");
         var j = JsonNode.Parse(File.ReadAllText(archivo))!;
