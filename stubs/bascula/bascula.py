@@ -1,11 +1,11 @@
 #!/usr/bin/env python3
 # Sustituto de la báscula serie (RS-232) que leen el Agente Marchante (AgenteMarchante, Bascula.cs:
-# manda "P" y espera una línea "ST,GS,+001.250kg") y el BasculaService del POS (004, solo escucha).
+# manda "P" y espera una línea "ST,GS,+001.250kg") y el BasculaService del POS (solo escucha).
 # Abre un pseudo-terminal y deja un enlace simbólico en la ruta dada, que sirve como puerto serie.
 # El peso sale del archivo --peso, leído en cada trama: "1.25" o "-0.3", y opcionalmente "US"
 # (inestable) o "ST" (estable, por defecto), p. ej. "0.8 US".
 # Uso: bascula.py ENLACE --peso ARCHIVO [--continuo MS]
-#   --continuo MS  además manda una trama cada MS milisegundos sin que se la pidan (para 004).
+#   --continuo MS  además manda una trama cada MS milisegundos sin que se la pidan (para el POS).
 import argparse, os, select, signal, sys, termios, time, tty
 
 ap = argparse.ArgumentParser()

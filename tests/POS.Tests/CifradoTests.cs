@@ -83,7 +83,7 @@ public class CifradoTests(PosServidor pos) : IClassFixture<PosServidor>
     static string Carpeta(int puerto, string maria)
     {
         var dir = Entorno.Temporal("lanzador");
-        foreach (var p in new[] { "004_POSApi", "CifrarConfig", "Lanzador" }) Entorno.CopiarCarpeta(Entorno.Salida(p), dir);
+        foreach (var p in new[] { "POS.Api", "CifrarConfig", "Lanzador" }) Entorno.CopiarCarpeta(Entorno.Salida(p), dir);
         File.Copy(Path.Combine(dir, "POS"), Path.Combine(dir, "POS.exe"));
         var archivo = Path.Combine(dir, "appsettings.json");
         var j = JsonNode.Parse(File.ReadAllText(archivo))!;

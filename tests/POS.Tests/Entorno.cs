@@ -12,7 +12,7 @@ public static class Entorno
     public static string RootPass => Environment.GetEnvironmentVariable("POS_TEST_ROOT_PASS") ?? "raiz";
 
     public static string Salida(string parte) => Path.Combine(Raiz, parte, "bin", Config, "net10.0");
-    public static string PosDir => Salida("004_POSApi");
+    public static string PosDir => Salida("POS.Api");
 
     static string BuscarRaiz()
     {
