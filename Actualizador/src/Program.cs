@@ -88,8 +88,8 @@ class Program
     {
         // A missing or non-numeric pid parses as -1 and skips the wait entirely.
         if (pid <= 0) return;
-        var sw = DateTime.UtcNow;
-        while (DateTime.UtcNow - sw < limite)
+        var inicio = DateTime.UtcNow;
+        while (DateTime.UtcNow - inicio < limite)
         {
             // GetProcessById throws once the pid no longer exists, which is the signal that the
             // POS has exited.
