@@ -39,12 +39,12 @@ static class Origen
         if (Extra.Contains(s)) return true;
         System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(s, @"^https?://(?:localhost|127\.0\.0\.1)(?::\d{1,5})?$");
         if (!m.Success) return false;
-        int porta = 0, esquema = s.IndexOf("//");
+        int puerto = 0, esquema = s.IndexOf("//");
         int colon = s.IndexOf(':', esquema + 2);
-        // With no port in the origin, porta stays 0 and the origin is allowed.
-        if (colon > 0) int.TryParse(s.Substring(colon + 1), out porta);
+        // With no port in the origin, puerto stays 0 and the origin is allowed.
+        if (colon > 0) int.TryParse(s.Substring(colon + 1), out puerto);
         // Port 8888 on localhost is refused even though it matches the pattern.
-        return porta != 8888; // evitar web server local dejado por desarrollo.
+        return puerto != 8888; // evitar web server local dejado por desarrollo.
     }
 
     // Acepta la petición si viene de este equipo o de la red local y, cuando trae Origin, si ese
