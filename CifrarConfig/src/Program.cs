@@ -24,18 +24,18 @@ internal class Program
             string? directorioApp = AppContext.BaseDirectory;
             string? directorioActual = Directory.GetCurrentDirectory();
 
-            string? dondeEst\u00E1 = null;
-            string ruta1 = Path.Combine(directorioApp, "appsettings.json");
-            string ruta2 = Path.Combine(directorioActual, "appsettings.json");
+            string? dondeEsta = null;
+            string rutaPrograma = Path.Combine(directorioApp, "appsettings.json");
+            string rutaActual = Path.Combine(directorioActual, "appsettings.json");
 
-            if (File.Exists(ruta1)) dondeEst\u00E1 = ruta1;
-            else if (File.Exists(ruta2)) dondeEst\u00E1 = ruta2;
+            if (File.Exists(rutaPrograma)) dondeEsta = rutaPrograma;
+            else if (File.Exists(rutaActual)) dondeEsta = rutaActual;
 
-            Console.WriteLine("  Junto al programa : " + ruta1);
-            Console.WriteLine("  Directorio actual : " + ruta2);
+            Console.WriteLine("  Junto al programa : " + rutaPrograma);
+            Console.WriteLine("  Directorio actual : " + rutaActual);
             Console.WriteLine();
 
-            if (dondeEst\u00E1 == null)
+            if (dondeEsta == null)
             {
                 Console.WriteLine("  [X] No encontre appsettings.json en ninguna de las dos rutas.");
                 Console.WriteLine("      Copia CifrarConfig.exe a la carpeta publish\\ (junto a POS.exe)");
@@ -44,10 +44,10 @@ internal class Program
             }
             else
             {
-                Console.WriteLine("  Usando: " + dondeEst\u00E1);
+                Console.WriteLine("  Usando: " + dondeEsta);
                 Console.WriteLine();
 
-                var raiz = JsonNode.Parse(File.ReadAllText(dondeEst\u00E1)) as JsonObject
+                var raiz = JsonNode.Parse(File.ReadAllText(dondeEsta)) as JsonObject
                            ?? throw new Exception("appsettings.json no es un objeto JSON valido.");
 
                 int cambios = 0;
@@ -64,9 +64,9 @@ internal class Program
                 }
                 else
                 {
-                    string respaldo = dondeEst\u00E1 + ".plano.bak";
-                    File.Copy(dondeEst\u00E1, respaldo, overwrite: true);
-                    File.WriteAllText(dondeEst\u00E1,
+                    string respaldo = dondeEsta + ".plano.bak";
+                    File.Copy(dondeEsta, respaldo, overwrite: true);
+                    File.WriteAllText(dondeEsta,
                         raiz.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
 
                     Console.WriteLine();
