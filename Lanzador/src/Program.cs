@@ -10,7 +10,7 @@ internal class Program
 {
     private static int Main(string[] args)
     {
-        byte[] ENTROPIA = Encoding.UTF8.GetBytes("POS-M::appsettings::v1::2026"); // la misma con la que cifra CifrarConfig
+        byte[] entropia = Encoding.UTF8.GetBytes("POS-M::appsettings::v1::2026"); // la misma con la que cifra CifrarConfig
 
         var dir = AppContext.BaseDirectory;
         var appSettings = Path.Combine(dir, "appsettings.json");
@@ -42,7 +42,7 @@ internal class Program
                     {
                         var val = (raiz?[seccion] as JsonObject)?[clave]?.GetValue<string>();
                         if (EsCifrado(val))
-                            psi.Environment[envVar] = DescifrarEntorno(val!, ENTROPIA);
+                            psi.Environment[envVar] = DescifrarEntorno(val!, entropia);
                     }
                     injectIfEnc("ConnectionStrings", "Maria", "ConnectionStrings__Maria");
                     injectIfEnc("Pos", "ApiToken", "Pos__ApiToken");
