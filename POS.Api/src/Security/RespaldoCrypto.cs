@@ -50,7 +50,7 @@ public static class RespaldoCrypto
         return rsa.Decrypt(Convert.FromBase64String(dekRsaB64), RSAEncryptionPadding.OaepSHA256);
     }
 
-    /// <summary>Clave de recuperación de texto para dictar por teléfono (4-4-4, base32).</summary>
+    /// <summary>Clave de recuperación de texto para dictar por teléfono (grupos de 4, base32).</summary>
     public static string NuevaClaveRecuperacion()
     {
         // 13 random bytes are 104 bits, which Base32 turns into 21 characters (20 full groups of 5
@@ -77,17 +77,17 @@ public static class RespaldoCrypto
     {
         // Salt and nonce are fresh on every call, so wrapping the same DEK with the same code
         // twice gives different outputs; both must be stored in the header to reopen it.
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(SaltLen);
         var key  = Kek(clave, salt);
-        var nonce = RandomNumberGenerator.GetBytes(12);
+        var nonce = RandomNumberGenerator.GetBytes(NonceLen);
         var cifrado = new byte[dek.Length];
-        var tag = new byte[16];
-        using (var aes = new AesGcm(key, 16)) aes.Encrypt(nonce, dek, cifrado, tag);
+        var tag = new byte[TagLen];
+        using (var aes = new AesGcm(key, TagLen)) aes.Encrypt(nonce, dek, cifrado, tag);
         // The stored value is ciphertext followed by the 16-byte tag; AbrirRecuperacion splits it
         // back on that last 16 bytes, so the order must stay as it is.
-        var dekC = new byte[cifrado.Length + 16];
+        var dekC = new byte[cifrado.Length + TagLen];
         Buffer.BlockCopy(cifrado, 0, dekC, 0, cifrado.Length);
-        Buffer.BlockCopy(tag, 0, dekC, cifrado.Length, 16);
+        Buffer.BlockCopy(tag, 0, dekC, cifrado.Length, TagLen);
 
         // Verificador: PBKDF2 con otra sal que la de la llave, para validar la clave sin abrir la DEK.
         var verifier = Rfc2898DeriveBytes.Pbkdf2(Normaliza(clave), Concat(salt, Encoding.ASCII.GetBytes("verify")),
@@ -100,11 +100,11 @@ public static class RespaldoCrypto
     public static bool ClaveRecuperacionValida(string clave, string saltB64, string verifierB64)
     {
         var salt = Convert.FromBase64String(saltB64);
-        var v = Rfc2898DeriveBytes.Pbkdf2(Normaliza(clave), Concat(salt, Encoding.ASCII.GetBytes("verify")),
-                                          Pbkdf2Iter, HashAlgorithmName.SHA256, 16);
+        var verificador = Rfc2898DeriveBytes.Pbkdf2(Normaliza(clave), Concat(salt, Encoding.ASCII.GetBytes("verify")),
+                                                    Pbkdf2Iter, HashAlgorithmName.SHA256, 16);
         // FixedTimeEquals returns false when the lengths differ, so a truncated verifier simply
         // fails instead of throwing.
-        return CryptographicOperations.FixedTimeEquals(v, Convert.FromBase64String(verifierB64));
+        return CryptographicOperations.FixedTimeEquals(verificador, Convert.FromBase64String(verifierB64));
     }
 
     public static byte[] AbrirRecuperacion(string dekRecoveryB64, string clave, string saltB64, string nonceB64)
@@ -112,11 +112,11 @@ public static class RespaldoCrypto
         var data = Convert.FromBase64String(dekRecoveryB64);
         // The input must hold at least 16 bytes or the range throws; a wrong code or altered data
         // makes Decrypt throw AuthenticationTagMismatchException rather than return a bad DEK.
-        var cifrado = data[..^16];
-        var tag = data[^16..];
+        var cifrado = data[..^TagLen];
+        var tag = data[^TagLen..];
         var key = Kek(clave, Convert.FromBase64String(saltB64));
         var dek = new byte[cifrado.Length];
-        using var aes = new AesGcm(key, 16);
+        using var aes = new AesGcm(key, TagLen);
         aes.Decrypt(Convert.FromBase64String(nonceB64), cifrado, tag, dek);
         return dek;
     }
@@ -204,23 +204,23 @@ public static class RespaldoCrypto
         // 2 capas: el contenido va cifrado con una llave aleatoria (DEK), y
         // esa llave va cifrada con la huella. Así el mismo contenido se puede
         // recifrar a un equipo NUEVO con su huella, sin rehacer todo.
-        var dek = RandomNumberGenerator.GetBytes(32);
+        var dek = RandomNumberGenerator.GetBytes(DekLen);
         // The random DEK is what allows the content layer to be kept while only the 32-byte
         // wrapped DEK is redone for a new fingerprint.
         var nonce1 = RandomNumberGenerator.GetBytes(NonceLen);
         var ct1 = new byte[sql.Length];
-        var tag1 = new byte[16];
-        using (var aes = new AesGcm(dek, 16)) aes.Encrypt(nonce1, sql, ct1, tag1);
+        var tag1 = new byte[TagLen];
+        using (var aes = new AesGcm(dek, TagLen)) aes.Encrypt(nonce1, sql, ct1, tag1);
 
-        var salt = RandomNumberGenerator.GetBytes(16);
+        var salt = RandomNumberGenerator.GetBytes(SaltLen);
         // The fingerprint works like a password here: the 210,000 PBKDF2 iterations are what make
         // guessing one costly.
         var key = Rfc2898DeriveBytes.Pbkdf2(
-            Encoding.UTF8.GetBytes(huellaDestino), salt, Pbkdf2Iter, HashAlgorithmName.SHA256, 32);
+            Encoding.UTF8.GetBytes(huellaDestino), salt, Pbkdf2Iter, HashAlgorithmName.SHA256, DekLen);
         var nonce2 = RandomNumberGenerator.GetBytes(NonceLen);
         var ct2 = new byte[dek.Length];
-        var tag2 = new byte[16];
-        using (var aes = new AesGcm(key, 16)) aes.Encrypt(nonce2, dek, ct2, tag2);
+        var tag2 = new byte[TagLen];
+        using (var aes = new AesGcm(key, TagLen)) aes.Encrypt(nonce2, dek, ct2, tag2);
 
         using var cuerpo = new MemoryStream();
         cuerpo.Write(BitConverter.GetBytes(cabJson.Length));
@@ -283,23 +283,23 @@ public static class RespaldoCrypto
 
         // The offsets mirror the write order in EmpaquetarMrec: salt 16, nonce 12, tag 16, wrapped
         // DEK 32, then nonce, tag and the rest as content.
-        var salt2 = datos[o..(o += 16)];
+        var salt2 = datos[o..(o += SaltLen)];
         var nonce2 = datos[o..(o += NonceLen)];
-        var tag2 = datos[o..(o += 16)];
-        var ct2 = datos[o..(o += 32)];
+        var tag2 = datos[o..(o += TagLen)];
+        var ct2 = datos[o..(o += DekLen)];
         var nonce1 = datos[o..(o += NonceLen)];
-        var tag1 = datos[o..(o += 16)];
+        var tag1 = datos[o..(o += TagLen)];
         var ct1 = datos[o..];
 
         // 1) la llave (DEK) con la huella de este equipo
         var key = Rfc2898DeriveBytes.Pbkdf2(
-            Encoding.UTF8.GetBytes(huellaActual), salt2, Pbkdf2Iter, HashAlgorithmName.SHA256, 32);
-        var dek = new byte[32];
-        using (var aes = new AesGcm(key, 16)) aes.Decrypt(nonce2, ct2, tag2, dek);
+            Encoding.UTF8.GetBytes(huellaActual), salt2, Pbkdf2Iter, HashAlgorithmName.SHA256, DekLen);
+        var dek = new byte[DekLen];
+        using (var aes = new AesGcm(key, TagLen)) aes.Decrypt(nonce2, ct2, tag2, dek);
 
         // 2) el contenido con la DEK
         var sql = new byte[ct1.Length];
-        using (var aes = new AesGcm(dek, 16)) aes.Decrypt(nonce1, ct1, tag1, sql);
+        using (var aes = new AesGcm(dek, TagLen)) aes.Decrypt(nonce1, ct1, tag1, sql);
         return sql;
     }
 
