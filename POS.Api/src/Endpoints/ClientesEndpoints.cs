@@ -47,20 +47,20 @@ public static class ClientesEndpoints
             var creditoVentas = (await c.QueryAsync(
                 @"SELECT id, folio, total, creado_en FROM ventas
                   WHERE cliente_id=@id AND estado='credito' ORDER BY creado_en DESC", new { id })).ToList();
-            var cids = creditoVentas.Select(v => (long)Convert.ToInt64(((dynamic)v).id)).ToArray();
+            var cids = creditoVentas.Select(v => (long)Convert.ToInt64(v.id)).ToArray();
             List<dynamic> det = cids.Length == 0 ? new List<dynamic>()
                 : (await c.QueryAsync(
                     @"SELECT venta_id AS ventaId, descripcion, cantidad, precio_unit AS precioUnit, importe
                       FROM venta_detalle WHERE venta_id IN @cids", new { cids })).ToList();
             var ventasConDetalle = creditoVentas.Select(v => new
             {
-                id     = Convert.ToInt64(((dynamic)v).id),
-                folio  = ((dynamic)v).folio,
-                total  = ((dynamic)v).total,
-                fecha  = ((dynamic)v).creado_en,
-                items  = det.Where(d => Convert.ToInt64(((dynamic)d).ventaId) == Convert.ToInt64(((dynamic)v).id))
-                            .Select(d => new { descripcion = ((dynamic)d).descripcion, cantidad = ((dynamic)d).cantidad,
-                                                precio = ((dynamic)d).precioUnit, importe = ((dynamic)d).importe })
+                id     = Convert.ToInt64(v.id),
+                folio  = v.folio,
+                total  = v.total,
+                fecha  = v.creado_en,
+                items  = det.Where(d => Convert.ToInt64(d.ventaId) == Convert.ToInt64(v.id))
+                            .Select(d => new { descripcion = d.descripcion, cantidad = d.cantidad,
+                                                precio = d.precioUnit, importe = d.importe })
             });
 
             return Results.Ok(new { cliente = cli, ventas, abonos, ventasConDetalle });

@@ -28,9 +28,9 @@ public static class ConfigEndpoints
             using var c = await db.OpenAsync();
             // The name check and the insert are separate statements, so two concurrent requests
             // with the same name can both pass the check.
-            var ya = await c.ExecuteScalarAsync<long>(
+            var existentes = await c.ExecuteScalarAsync<long>(
                 "SELECT COUNT(*) FROM cajas WHERE nombre=@Nombre", r);
-            if (ya > 0) return Results.Conflict(new { mensaje = "Ya existe una caja con ese nombre." });
+            if (existentes > 0) return Results.Conflict(new { mensaje = "Ya existe una caja con ese nombre." });
             // Both statements run on the same connection, which LAST_INSERT_ID needs to return
             // this insert's id.
             var id = await c.ExecuteScalarAsync<long>(

@@ -26,9 +26,9 @@ public static class CuentasPagarEndpoints
         g.MapGet("/resumen", async (Db db) =>
         {
             using var cn = await db.OpenAsync();
-            var r = await cn.QueryFirstOrDefaultAsync(@"SELECT COUNT(*) AS cuentas, COALESCE(SUM(saldo),0) AS pendiente
+            var resumen = await cn.QueryFirstOrDefaultAsync(@"SELECT COUNT(*) AS cuentas, COALESCE(SUM(saldo),0) AS pendiente
                   FROM cuentas_pagar WHERE estado='pendiente'");
-            return Results.Ok(r ?? new { cuentas = 0, pendiente = 0m });
+            return Results.Ok(resumen ?? new { cuentas = 0, pendiente = 0m });
         });
 
         g.MapGet("/{id:long}", async (Db db, long id) =>
@@ -71,10 +71,10 @@ public static class CuentasPagarEndpoints
             using var tx = await cn.BeginTransactionAsync();
             try
             {
-                var c = await cn.QueryFirstOrDefaultAsync("SELECT saldo, estado FROM cuentas_pagar WHERE id=@id FOR UPDATE", new { id }, tx);
-                if (c == null) { await tx.RollbackAsync(); return Results.NotFound(); }
-                if ((string)c.estado != "pendiente") { await tx.RollbackAsync(); return Results.BadRequest("La cuenta no está pendiente."); }
-                decimal saldo = Convert.ToDecimal(c.saldo);
+                var cuenta = await cn.QueryFirstOrDefaultAsync("SELECT saldo, estado FROM cuentas_pagar WHERE id=@id FOR UPDATE", new { id }, tx);
+                if (cuenta == null) { await tx.RollbackAsync(); return Results.NotFound(); }
+                if ((string)cuenta.estado != "pendiente") { await tx.RollbackAsync(); return Results.BadRequest("La cuenta no está pendiente."); }
+                decimal saldo = Convert.ToDecimal(cuenta.saldo);
                 var abono = Math.Min(r.Monto, saldo);
                 await cn.ExecuteAsync(@"INSERT INTO cuentas_pagar_abonos (cuenta_id, monto, factura, metodo, notas, usuario_id)
                       VALUES (@id, @abono, @Factura, @Metodo, @Notas, @UsuarioId)",

@@ -51,19 +51,19 @@ public static class FacturasEndpoints
                     System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0m;
 
             // Se compara por nombre local, sin importar el namespace.
-            static XElement? Filho(XElement p, string local) =>
+            static XElement? Hijo(XElement p, string local) =>
                 p.Elements().FirstOrDefault(e => e.Name.LocalName == local);
 
-            var emisor  = Filho(root, "Emisor");
-            var receptor = Filho(root, "Receptor");
-            var conceptos = Filho(root, "Conceptos");
+            var emisor  = Hijo(root, "Emisor");
+            var receptor = Hijo(root, "Receptor");
+            var conceptos = Hijo(root, "Conceptos");
             // Without a Conceptos element the list is empty rather than null, so the response
             // always carries an array.
             var items = conceptos?.Elements()
                 .Where(e => e.Name.LocalName == "Concepto")
                 .Select(c => new {
                     claveProdServ = Attr(c, "ClaveProdServ"),
-                    @codigo       = Attr(c, "NoIdentificacion"),
+                    codigo        = Attr(c, "NoIdentificacion"),
                     descripcion   = Attr(c, "Descripcion"),
                     cantidad      = Dec(Attr(c, "Cantidad")),
                     claveUnidad   = Attr(c, "ClaveUnidad"),

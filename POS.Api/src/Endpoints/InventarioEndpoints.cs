@@ -322,7 +322,7 @@ public static class InventarioEndpoints
                         return cell is null ? 0 : NumCell(cell);
                     }
                     // Una celda en blanco no cambia el dato (null), igual que una columna sin mapear.
-                    decimal? Opt(int? i) => i is null or < 0 || Col(i) == "" ? null : (decimal?)ColNum(i);
+                    decimal? Opt(int? i) => i is null or < 0 || Col(i) == "" ? null : ColNum(i);
 
                     var desc = Col(mapeo.Descripcion);
                     if (string.IsNullOrWhiteSpace(desc)) { omitidos++; continue; }
@@ -330,17 +330,17 @@ public static class InventarioEndpoints
                     var tipo = Col(mapeo.TipoVenta).ToLowerInvariant();
                     // Sólo decide granel si hay columna mapeada Y la celda trae un valor reconocible
                     // (en blanco/desconocido no se toca, para no confundir "pieza" con "granel").
-                    int? esG = mapeo.TipoVenta is { } tvCol && tvCol >= 0
+                    int? esGranel = mapeo.TipoVenta is { } tvCol && tvCol >= 0
                         ? (tipo.Contains("granel") || tipo.Contains("peso") || tipo.Contains("kg") ? 1
                            : tipo.Contains("pieza") || tipo.Contains("pz") ? 0 : null)
                         : null;
-                    string? unidad = esG is null ? null : (esG == 1 ? "kg" : "pieza");
+                    string? unidad = esGranel is null ? null : (esGranel == 1 ? "kg" : "pieza");
 
                     var p = new
                     {
                         sku = string.IsNullOrWhiteSpace(sku) ? null : sku,
                         desc,
-                        granel = esG,
+                        granel = esGranel,
                         unidad,
                         costo = Opt(mapeo.Costo),
                         precio = Opt(mapeo.PrecioVenta),
