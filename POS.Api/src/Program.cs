@@ -117,8 +117,8 @@ internal static class Program
             var cfg = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory)
                 .AddJsonFile("appsettings.json", optional: false).AddEnvironmentVariables().Build();
             var cs = cfg.GetConnectionString("Maria") ?? throw new Exception("Falta ConnectionStrings:Maria en appsettings.json");
-            var ok = AplicarUpgrade(cs);
-            Log($"Migracion aplicada. Sentencias: {ok}.");
+            var aplicadas = AplicarUpgrade(cs);
+            Log($"Migracion aplicada. Sentencias: {aplicadas}.");
             return 0;
         }
         catch (Exception ex)
@@ -150,10 +150,10 @@ internal static class Program
 
     private static string? RutaSql(string nombre)
     {
-        foreach (var dir in new[] {
+        foreach (var ruta in new[] {
             Path.Combine(AppContext.BaseDirectory, "database", nombre),
             Path.Combine(AppContext.BaseDirectory, "..", "database", nombre) })
-            if (File.Exists(dir)) return dir;
+            if (File.Exists(ruta)) return ruta;
         return null;
     }
 

@@ -199,9 +199,9 @@ public sealed class Actualizador
                 throw new InvalidOperationException(
                     "Google Drive pidió confirmación y no pude obtener el enlace directo. "
                     + "Usa un enlace drive.usercontent.google.com/download?...&confirm=t en el manifiesto.");
-            using var r2 = await _http.GetAsync(enlace, HttpCompletionOption.ResponseHeadersRead);
-            r2.EnsureSuccessStatusCode();
-            return await r2.Content.ReadAsByteArrayAsync();
+            using var respDirecta = await _http.GetAsync(enlace, HttpCompletionOption.ResponseHeadersRead);
+            respDirecta.EnsureSuccessStatusCode();
+            return await respDirecta.Content.ReadAsByteArrayAsync();
         }
         return await resp.Content.ReadAsByteArrayAsync();
     }

@@ -28,7 +28,7 @@ public class CatalogoCache
     /// <summary>
     /// Built again on every load, so the indices always point into the current _ordenados.
     /// </summary>
-    private Dictionary<int, int> _pos = new();               // id → índice en _ordenados (para ajustes)
+    private Dictionary<int, int> _indicePorId = new();               // id → índice en _ordenados (para ajustes)
     private DateTime _cargadoEn = DateTime.MinValue;
 
     public CatalogoCache(Db db) { _db = db; }
@@ -97,8 +97,8 @@ public class CatalogoCache
         lock (_lock)
         {
             _ordenados = lista;
-            _pos = new Dictionary<int, int>(lista.Count);
-            for (int i = 0; i < lista.Count; i++) _pos[lista[i].Id] = i;
+            _indicePorId = new Dictionary<int, int>(lista.Count);
+            for (int i = 0; i < lista.Count; i++) _indicePorId[lista[i].Id] = i;
             _cargadoEn = DateTime.UtcNow;
             Interlocked.Increment(ref _version);
         }
@@ -119,7 +119,7 @@ public class CatalogoCache
         {
             // Ids that are not in the current load (inactive or new products) are silently
             // ignored.
-            if (!_pos.TryGetValue(productoId, out int i)) return;
+            if (!_indicePorId.TryGetValue(productoId, out int i)) return;
             var p = _ordenados[i];
             // Records are immutable, so the entry is replaced by a copy; for example, stock 10
             // with delta -2.5 becomes 7.5. The list is copied too, so searches running on the old
@@ -133,7 +133,7 @@ public class CatalogoCache
     {
         lock (_lock)
         {
-            if (!_pos.TryGetValue(productoId, out int i)) return;
+            if (!_indicePorId.TryGetValue(productoId, out int i)) return;
             var p = _ordenados[i];
             _ordenados = new List<ProductoCache>(_ordenados) { [i] = p with { Existencia = valor } };
         }

@@ -207,14 +207,13 @@ public static class CorreoService
                 @"SELECT COUNT(*) AS ventas, COALESCE(SUM(total),0) AS total
                   FROM ventas WHERE turno_id = @id AND estado <> 'cancelada'", new { id = turnoId });
 
-            string neg = "";
+            string nombreNegocio = "";
             // The business name is optional; if the query fails it is logged and the report goes
             // out with an empty name.
             try
             {
-                var n = await c.ExecuteScalarAsync<string>(
-                    "SELECT nombre FROM negocio WHERE id=1");
-                neg = n ?? "";
+                nombreNegocio = await c.ExecuteScalarAsync<string>(
+                    "SELECT nombre FROM negocio WHERE id=1") ?? "";
             }
             catch (Exception ex) { Logs.Omitido("Correo: nombre del negocio", ex); }
 
@@ -222,7 +221,7 @@ public static class CorreoService
             DateTime cerrado = Convert.ToDateTime(t.cerrado);
             dynamic caja = t.caja, cajero = t.cajero;
             var html = $@"<div style='font-family:Segoe UI,Arial,sans-serif;color:#1e293b'>
-<h2 style='margin:0 0 4px'>{neg} — Corte de caja</h2>
+<h2 style='margin:0 0 4px'>{nombreNegocio} — Corte de caja</h2>
 <p style='margin:0 0 12px;color:#64748b'>Caja <b>{caja}</b> · Cajero <b>{cajero}</b><br/>
 Cerrado: {cerrado:dd/MM/yyyy HH:mm}</p>
 <table cellpadding='7' style='border-collapse:collapse;font-size:14px'>

@@ -94,7 +94,7 @@ public class ImpresionService
         string host = Str(imp.host);
         // This cast assumes the puerto column is non-null and comes back as an int.
         int puerto = (int)imp.puerto;
-        var l = new List<(string, bool, bool)>
+        var lineas = new List<(string, bool, bool)>
         {
             ("*** POS - PRUEBA ***", true, true),
             ("Impresora: " + Str(imp.nombre), false, true),
@@ -102,7 +102,7 @@ public class ImpresionService
             ($"Fecha: {DateTime.Now:dd/MM/yyyy HH:mm:ss}", false, true),
             ("Impresora OK.", false, false),
         };
-        return await EnviarAsync(host, puerto, RenderTexto(l));
+        return await EnviarAsync(host, puerto, RenderTexto(lineas));
     }
 
     /// Imprime el ticket de una venta en una impresora de red.
@@ -117,35 +117,34 @@ public class ImpresionService
             SELECT v.folio, v.total, v.creado_en, v.cliente_nombre, v.telefono, v.direccion, n.nombre AS negocio
             FROM ventas v LEFT JOIN negocio n ON n.id=1 WHERE v.id=@id", new { id = ventaId });
         if (v == null) return (false, "Venta no encontrada.");
-        var det = await c.QueryAsync("SELECT descripcion, cantidad, precio_unit, importe FROM venta_detalle WHERE venta_id=@id", new { id = ventaId });
-        var items = det.ToList();
+        var items = (await c.QueryAsync("SELECT descripcion, cantidad, precio_unit, importe FROM venta_detalle WHERE venta_id=@id", new { id = ventaId })).ToList();
         // A sale with no creation time prints the current time instead.
-        DateTime emt = v.creado_en != null ? (DateTime)v.creado_en : DateTime.Now;
-        var l = new List<(string, bool, bool)>();
-        l.Add((Str(v.negocio), true, true));
-        l.Add(($"Ticket: {Str(v.folio)}", false, true));
-        l.Add((emt.ToString("dd/MM/yyyy HH:mm"), false, true));
+        DateTime fecha = v.creado_en != null ? (DateTime)v.creado_en : DateTime.Now;
+        var lineas = new List<(string, bool, bool)>();
+        lineas.Add((Str(v.negocio), true, true));
+        lineas.Add(($"Ticket: {Str(v.folio)}", false, true));
+        lineas.Add((fecha.ToString("dd/MM/yyyy HH:mm"), false, true));
         // The delivery block appears only when a customer name is present. Phone and address are
         // each printed only if non-empty.
         if (Str(v.cliente_nombre).Length > 0)
         {
-            l.Add(("*** DOMICILIO ***", true, true));
-            l.Add((Str(v.cliente_nombre), false, true));
-            if (Str(v.telefono).Length > 0) l.Add(($"Tel: {Str(v.telefono)}", false, true));
-            if (Str(v.direccion).Length > 0) l.Add(($"Dir: {Str(v.direccion)}", false, true));
+            lineas.Add(("*** DOMICILIO ***", true, true));
+            lineas.Add((Str(v.cliente_nombre), false, true));
+            if (Str(v.telefono).Length > 0) lineas.Add(($"Tel: {Str(v.telefono)}", false, true));
+            if (Str(v.direccion).Length > 0) lineas.Add(($"Dir: {Str(v.direccion)}", false, true));
         }
-        l.Add(("--------------------------------", false, false));
+        lineas.Add(("--------------------------------", false, false));
         foreach (var d in items)
         {
-            decimal cant = (decimal)d.cantidad, pu = (decimal)d.precio_unit, imp2 = (decimal)d.importe;
-            l.Add((Str(d.descripcion), false, false));
-            l.Add(($"  {cant} x ${pu:N2}   ${imp2:N2}", false, false));
+            decimal cant = (decimal)d.cantidad, pu = (decimal)d.precio_unit, importe = (decimal)d.importe;
+            lineas.Add((Str(d.descripcion), false, false));
+            lineas.Add(($"  {cant} x ${pu:N2}   ${importe:N2}", false, false));
         }
-        l.Add(("--------------------------------", false, false));
+        lineas.Add(("--------------------------------", false, false));
         decimal total = (decimal)v.total;
-        l.Add(($"TOTAL: ${total:N2}", true, false));
-        l.Add(("¡Gracias por su compra!", false, true));
-        return await EnviarAsync(host, puerto, RenderTexto(l));
+        lineas.Add(($"TOTAL: ${total:N2}", true, false));
+        lineas.Add(("¡Gracias por su compra!", false, true));
+        return await EnviarAsync(host, puerto, RenderTexto(lineas));
     }
 
     /// <summary>Imprime una comanda de cocina por impresora según el departamento de cada platillo.</summary>
@@ -208,7 +207,7 @@ public class ImpresionService
             if (imp == null || Str(imp.tipo) != "red") continue;
             string host = Str(imp.host);
             int puerto = (int)imp.puerto;
-            var l = new List<(string, bool, bool)>
+            var lineas = new List<(string, bool, bool)>
             {
                 ("*** COMANDA ***", true, true),
                 (tipoCom == "mesa" ? "MESA " + mesaCom : "A DOMICILIO", true, true),
@@ -221,7 +220,7 @@ public class ImpresionService
             // order by cd.id.
             foreach (var g in kv.Value.GroupBy(x => (int)x.comensal).OrderBy(g => g.Key))
             {
-                l.Add(($"Persona {g.Key}:", true, false));
+                lineas.Add(($"Persona {g.Key}:", true, false));
                 foreach (dynamic x in g)
                 {
                     decimal cantidad = (decimal)x.cantidad;
@@ -229,14 +228,14 @@ public class ImpresionService
                     // 1.5 prints "TOTAL: 3.5 platos".
                     total += cantidad;
                     string desc = Str(x.descripcion), notas = Str(x.notas);
-                    l.Add(($"   {cantidad:0.##} x {desc}", false, false));
-                    if (notas.Length > 0) l.Add(("      (" + notas + ")", false, false));
+                    lineas.Add(($"   {cantidad:0.##} x {desc}", false, false));
+                    if (notas.Length > 0) lineas.Add(("      (" + notas + ")", false, false));
                 }
             }
-            l.Add(("--------------------------------", false, false));
-            l.Add(($"TOTAL: {total:0.##} platos", true, false));
+            lineas.Add(("--------------------------------", false, false));
+            lineas.Add(($"TOTAL: {total:0.##} platos", true, false));
 
-            var r = await EnviarAsync(host, puerto, RenderTexto(l));
+            var r = await EnviarAsync(host, puerto, RenderTexto(lineas));
             // Items are marked 'en_cocina' only after their printer accepted the bytes. Items from
             // a failed send stay 'pendiente' and print again on the next call.
             if (r.ok)

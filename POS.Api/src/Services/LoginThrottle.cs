@@ -12,7 +12,7 @@ public sealed class LoginThrottle
     /// <summary>
     /// Keys compare ignoring case, so a user name typed in different case shares one counter.
     /// </summary>
-    private readonly ConcurrentDictionary<string, Estado> _m = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, Estado> _intentos = new(StringComparer.OrdinalIgnoreCase);
 
     public int MaxFallos { get; set; } = 5;
     public int VentanaMinutos { get; set; } = 10;
@@ -23,7 +23,7 @@ public sealed class LoginThrottle
     {
         // A blank key is never counted or blocked, so callers must build a non-empty key.
         if (string.IsNullOrWhiteSpace(clave)) return (true, 0);
-        if (_m.TryGetValue(clave, out var e) && e.BloqueadoHasta is DateTime hasta)
+        if (_intentos.TryGetValue(clave, out var e) && e.BloqueadoHasta is DateTime hasta)
         {
             var falta = hasta - DateTime.UtcNow;
             // The remaining time is rounded up, so 0.2 seconds left is reported as 1 and never as
@@ -38,7 +38,7 @@ public sealed class LoginThrottle
     {
         if (string.IsNullOrWhiteSpace(clave)) return;
         var ahora = DateTime.UtcNow;
-        _m.AddOrUpdate(clave,
+        _intentos.AddOrUpdate(clave,
             _ => new Estado { Fallos = 1, Desde = ahora },
             (_, e) =>
             {
@@ -61,6 +61,6 @@ public sealed class LoginThrottle
     /// <summary>Limpia la clave tras un login exitoso.</summary>
     public void Exito(string clave)
     {
-        if (!string.IsNullOrWhiteSpace(clave)) _m.TryRemove(clave, out _);
+        if (!string.IsNullOrWhiteSpace(clave)) _intentos.TryRemove(clave, out _);
     }
 }

@@ -50,7 +50,7 @@ public sealed class MercadoPagoOAuth
         // The response body is included in the error so the provider's reason is visible, cut to
         // 400 characters to keep messages short.
         if (!resp.IsSuccessStatusCode) throw new MercadoPagoException($"Mercado Pago (OAuth) respondió {(int)resp.StatusCode}. {Recortar(txt)}");
-        var dto = JsonSerializer.Deserialize<TokenResp>(txt, J);
+        var dto = JsonSerializer.Deserialize<TokenResp>(txt, OpcionesJson);
         // A successful status without an access token is still treated as a failure.
         if (dto is null || string.IsNullOrEmpty(dto.AccessToken)) throw new MercadoPagoException("Mercado Pago no devolvió el token.");
         // A missing or non-positive expires_in is treated as one hour; the expiry is absolute UTC,
@@ -62,7 +62,7 @@ public sealed class MercadoPagoOAuth
 
     private static string Recortar(string s) => s.Length > 400 ? s[..400] + "…" : s;
 
-    private static readonly JsonSerializerOptions J = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions OpcionesJson = new() { PropertyNameCaseInsensitive = true };
 
     public sealed record Tokens(string AccessToken, string? RefreshToken, DateTime Expira, string? UserId);
 

@@ -14,7 +14,7 @@ public sealed class MercadoPagoPointClient
     private readonly bool _sandbox;
     private readonly string _integratorId;
     private readonly string _platformId;
-    private static readonly JsonSerializerOptions J = new()
+    private static readonly JsonSerializerOptions OpcionesJson = new()
     {
         PropertyNameCaseInsensitive = true, DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
@@ -35,13 +35,13 @@ public sealed class MercadoPagoPointClient
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, $"{Base}/terminals/v1/list");
         var res = await EnviarAsync(req, accessToken, ct);
-        var raw = JsonSerializer.Deserialize<TerminalsResp>(res, J);
+        var raw = JsonSerializer.Deserialize<TerminalsResp>(res, OpcionesJson);
         return raw?.Data?.Terminals ?? [];
     }
 
     public async Task PonerModoPdvAsync(string accessToken, string terminalId, CancellationToken ct = default)
     {
-        var body = JsonSerializer.Serialize(new { terminals = new[] { new { id = terminalId, operating_mode = "PDV" } } }, J);
+        var body = JsonSerializer.Serialize(new { terminals = new[] { new { id = terminalId, operating_mode = "PDV" } } }, OpcionesJson);
         using var req = new HttpRequestMessage(HttpMethod.Patch, $"{Base}/terminals/v1/setup")
         {
             Content = new StringContent(body, Encoding.UTF8, "application/json")
@@ -60,7 +60,7 @@ public sealed class MercadoPagoPointClient
             external_reference = referencia,
             transactions = new { payments = new[] { new { amount = montoPesos.ToString("F2", CultureInfo.InvariantCulture) } } },
             config = new { point = new { terminal_id = terminalId, print_on_terminal = imprimirEnTerminal ? "seller_ticket" : "no_ticket" } }
-        }, J);
+        }, OpcionesJson);
 
         using var req = new HttpRequestMessage(HttpMethod.Post, $"{Base}/v1/orders")
         {
@@ -71,7 +71,7 @@ public sealed class MercadoPagoPointClient
         // SanitizarRef never returns blank, so in practice the key always follows the reference.
         req.Headers.TryAddWithoutValidation("X-Idempotency-Key", string.IsNullOrWhiteSpace(referencia) ? Guid.NewGuid().ToString("N") : "ord-" + referencia);
         var res = await EnviarAsync(req, accessToken, ct);
-        var raw = JsonSerializer.Deserialize<OrderResp>(res, J);
+        var raw = JsonSerializer.Deserialize<OrderResp>(res, OpcionesJson);
         if (string.IsNullOrEmpty(raw?.Id)) throw new InvalidOperationException("Mercado Pago no devolvió el id de la orden.");
         return raw.Id;
     }
@@ -80,7 +80,7 @@ public sealed class MercadoPagoPointClient
     {
         using var req = new HttpRequestMessage(HttpMethod.Get, $"{Base}/v1/orders/{Uri.EscapeDataString(orderId)}");
         var res = await EnviarAsync(req, accessToken, ct);
-        var raw = JsonSerializer.Deserialize<OrderResp>(res, J) ?? new OrderResp();
+        var raw = JsonSerializer.Deserialize<OrderResp>(res, OpcionesJson) ?? new OrderResp();
         var estado = (raw.Status ?? "unknown").ToLowerInvariant();
         // Only these five statuses end polling; any other status, including the "unknown"
         // fallback, is treated as still in progress.
@@ -107,7 +107,7 @@ public sealed class MercadoPagoPointClient
         object evento = aprobar
             ? new { status = "processed", type = "credit_card", installments = 1, brand = "visa", status_detail = "accredited" }
             : new { status = "failed", type = "credit_card", installments = 1, brand = "visa", status_detail = "insufficient_amount" };
-        var body = JsonSerializer.Serialize(evento, J);
+        var body = JsonSerializer.Serialize(evento, OpcionesJson);
         using var req = new HttpRequestMessage(HttpMethod.Post, $"{Base}/v1/orders/{Uri.EscapeDataString(orderId)}/events")
         {
             Content = new StringContent(body, Encoding.UTF8, "application/json")
