@@ -28,7 +28,7 @@ public static class ReportesEndpoints
                    FROM ventas WHERE turno_id=@id AND estado<>'cancelada'", new { id });
 
             // Efectivo esperado en caja = fondo + cobrado en efectivo.
-            decimal fondo = (decimal)((dynamic)turno).fondo_inicial;
+            decimal fondo = (decimal)turno.fondo_inicial;
             // Only payments of method 'efectivo' from non-cancelled sales count toward the drawer;
             // cancelled sales still have payment rows, which must not add cash.
             decimal efectivo = await c.ExecuteScalarAsync<decimal>(
@@ -153,18 +153,18 @@ public static class ReportesEndpoints
             catch { porOrigen = Array.Empty<dynamic>(); }
 
             // Ventas canceladas del turno — para que el corte sea transparente.
-            object? cancel = null;
+            object? canceladas = null;
             try
             {
                 // Cancelled sales are reported apart and left out of every total above.
-                cancel = (await c.QueryFirstOrDefaultAsync(
+                canceladas = (await c.QueryFirstOrDefaultAsync(
                     @"SELECT COUNT(*) AS ventas, COALESCE(SUM(total),0) AS total
                       FROM ventas WHERE turno_id=@id AND estado='cancelada'", new { id }));
             }
             catch { }
 
             decimal? diferencia = null;
-            try { diferencia = (turno as dynamic)!.diferencia; } catch { }
+            try { diferencia = turno.diferencia; } catch { }
 
             return Results.Ok(new
             {
@@ -183,7 +183,7 @@ public static class ReportesEndpoints
                 porEntrega,
                 porUsuario,
                 porOrigen,
-                canceladas = cancel,
+                canceladas,
                 diferencia
             });
         });

@@ -33,16 +33,16 @@ public static class SoporteEndpoints
                 var cfg = await CorreoService.LeerAsync(db);
                 if (cfg != null && cfg.Activo && !string.IsNullOrWhiteSpace(cfg.Host) && !string.IsNullOrWhiteSpace(cfg.Para))
                 {
-                    string neg = "";
+                    string nombreNegocio = "";
                     using (var c2 = await db.OpenAsync())
                     {
-                        try { neg = (await c2.ExecuteScalarAsync<string?>("SELECT nombre FROM negocio WHERE id=1")) ?? ""; }
+                        try { nombreNegocio = (await c2.ExecuteScalarAsync<string?>("SELECT nombre FROM negocio WHERE id=1")) ?? ""; }
                         catch (Exception ex) { Logs.Omitido("Soporte: nombre del negocio", ex); }
                     }
-                    var ctx = string.IsNullOrWhiteSpace(req.Contexto) ? "" :
+                    var htmlContexto = string.IsNullOrWhiteSpace(req.Contexto) ? "" :
                         "<p style='margin:12px 0 4px'><b>Información técnica:</b></p><pre style='white-space:pre-wrap;background:#0f172a;color:#e2e8f0;border-radius:8px;padding:10px;font-size:12px'>" + Html(req.Contexto) + "</pre>";
                     var html = $@"<div style='font-family:Segoe UI,Arial,sans-serif;color:#1e293b'>
-<h2 style='margin:0 0 6px'>Reporte de problema — {Html(neg)}</h2>
+<h2 style='margin:0 0 6px'>Reporte de problema — {Html(nombreNegocio)}</h2>
 <p style='margin:0 0 10px;color:#64748b'>Folio #{id} · {DateTime.Now:dd/MM/yyyy HH:mm}</p>
 <table cellpadding='6' style='border-collapse:collapse;font-size:14px'>
 <tr><td>Usuario</td><td><b>{Html(req.UsuarioNombre)}</b></td></tr>
@@ -52,9 +52,9 @@ public static class SoporteEndpoints
 </table>
 <p style='margin:12px 0 4px'><b>Descripción:</b></p>
 <p style='white-space:pre-wrap;background:#f8fafc;border:1px solid #e2e8f0;border-radius:8px;padding:10px'>{Html(req.Descripcion)}</p>
-{ctx}
+{htmlContexto}
 <p style='color:#94a3b8;font-size:12px;margin-top:14px'>Reporte enviado desde Marchante.</p></div>";
-                    await CorreoService.EnviarAsync(cfg, $"Reporte #{id} · {neg} · {req.Caja}", html);
+                    await CorreoService.EnviarAsync(cfg, $"Reporte #{id} · {nombreNegocio} · {req.Caja}", html);
                     enviado = true;
                     using var c3 = await db.OpenAsync();
                     await c3.ExecuteAsync("UPDATE reportes_bug SET enviado=1 WHERE id=@id", new { id });

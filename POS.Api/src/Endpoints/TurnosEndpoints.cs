@@ -27,11 +27,11 @@ public static class TurnosEndpoints
 
         g.MapPost("/{id:int}/movimiento", async (Db db, int id, MovimientoCajaReq r) => {
             if (r.Monto <= 0) return Results.BadRequest(new { error = "El monto del movimiento debe ser mayor a cero." });
-            var tip = (r.Tipo ?? "").Trim().ToLowerInvariant();
-            if (tip != "entrada" && tip != "salida") return Results.BadRequest(new { error = "Tipo de movimiento inválido (debe ser 'entrada' o 'salida')." });
+            var tipo = (r.Tipo ?? "").Trim().ToLowerInvariant();
+            if (tipo != "entrada" && tipo != "salida") return Results.BadRequest(new { error = "Tipo de movimiento inválido (debe ser 'entrada' o 'salida')." });
             using var cn = await db.OpenAsync();
             await cn.ExecuteAsync(@"INSERT INTO movimientos_caja (turno_id, tipo, monto, motivo, usuario_id)
-                  VALUES (@id, @tipo, @Monto, @Motivo, @UsuarioId)", new { id, tipo = tip, r.Monto, r.Motivo, r.UsuarioId });
+                  VALUES (@id, @tipo, @Monto, @Motivo, @UsuarioId)", new { id, tipo, r.Monto, r.Motivo, r.UsuarioId });
             return Results.Ok(new { ok = true });
         });
 

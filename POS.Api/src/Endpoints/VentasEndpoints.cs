@@ -242,9 +242,9 @@ public static class VentasEndpoints
                     "SELECT rol FROM usuarios WHERE id=@u", new { u = sesion?.UserId }, tx) ?? "cajero";
                 if (rolU != "admin")
                 {
-                    var tstate = await conn.ExecuteScalarAsync<string>(
+                    var estadoTurno = await conn.ExecuteScalarAsync<string>(
                         "SELECT estado FROM turnos WHERE id=@t", new { t = (int)v.turno_id }, tx);
-                    if (tstate != "abierto")
+                    if (estadoTurno != "abierto")
                     {
                         await tx.RollbackAsync();
                         return Results.BadRequest(new { mensaje =
@@ -313,26 +313,26 @@ public static class VentasEndpoints
 
                 decimal restanteAdj = reembolso;
 
-                // 3. Si hay cliente, primero se reduce lo cobrado a crédito y su saldo
-                //    (lo que el cliente de hecho nunca pagó).
+                // Si hay cliente, primero se reduce lo cobrado a crédito y su saldo
+                // (lo que el cliente de hecho nunca pagó).
                 if (v.cliente_id != null)
                 {
                     var pgCred = await conn.ExecuteScalarAsync<decimal>(
                         "SELECT COALESCE(SUM(monto),0) FROM pagos WHERE venta_id=@id AND metodo='credito'", new { id }, tx);
                     if (pgCred > 0)
                     {
-                        var aplicarda = Math.Min(restanteAdj, pgCred);
+                        var aplicado = Math.Min(restanteAdj, pgCred);
                         await conn.ExecuteAsync(
                             "UPDATE pagos SET monto = GREATEST(0, monto - @m) WHERE venta_id=@id AND metodo='credito'",
-                            new { m = aplicarda, id }, tx);
+                            new { m = aplicado, id }, tx);
                         await conn.ExecuteAsync(
                             "UPDATE clientes SET saldo = GREATEST(0, saldo - @m) WHERE id=@cid",
-                            new { m = aplicarda, cid = (int)v.cliente_id }, tx);
-                        restanteAdj -= aplicarda;
+                            new { m = aplicado, cid = (int)v.cliente_id }, tx);
+                        restanteAdj -= aplicado;
                     }
                 }
 
-                // 4. Si aún queda, reducir otros métodos de pago.
+                // Si aún queda, reducir otros métodos de pago.
                 foreach (var met in new[] { "efectivo", "tarjeta", "transferencia" })
                 {
                     if (restanteAdj <= 0) break;
@@ -340,11 +340,11 @@ public static class VentasEndpoints
                         "SELECT id, monto FROM pagos WHERE venta_id=@id AND metodo=@m AND monto>0 ORDER BY id LIMIT 1",
                         new { id, m = met }, tx);
                     if (pg == null) continue;
-                    var aplicarda = Math.Min(restanteAdj, (decimal)pg.monto);
+                    var aplicado = Math.Min(restanteAdj, (decimal)pg.monto);
                     await conn.ExecuteAsync(
                         "UPDATE pagos SET monto = monto - @b WHERE id=@pid",
-                        new { b = aplicarda, pid = (long)pg.id }, tx);
-                    restanteAdj -= aplicarda;
+                        new { b = aplicado, pid = (long)pg.id }, tx);
+                    restanteAdj -= aplicado;
                 }
 
                 // ---- ¿Toda la venta fue cancelada? entonces se marca como tal ----
